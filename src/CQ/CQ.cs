@@ -18,7 +18,6 @@ using System.Data.Common;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint.Utilities;
 using System.Globalization;
-using Microsoft.SharePoint.WebPartPages.Communication;
 using System.Threading;
 
 namespace BrideRel {

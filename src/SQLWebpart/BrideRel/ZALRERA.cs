@@ -11,7 +11,6 @@ using System.Web.UI.WebControls.WebParts;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Security;
 using Microsoft.SharePoint.WebPartPages;
 using Microsoft.SharePoint.Utilities;
 

@@ -214,11 +214,11 @@ namespace BrideRel
                                         }
 
                                         TableCell tc = new TableCell();
-                                        bool colSumByNumber = ColSumNames.Contains(ce.ToString());
-                                        if (ColSumNames.Contains(dt.Columns[ce].ColumnName) || colSumByNumber)
+                                        bool colSumByNumberGroup = ColSumNames.Contains(ce.ToString());
+                                        if (ColSumNames.Contains(dt.Columns[ce].ColumnName) || colSumByNumberGroup)
                                         {
                                             int i = 0;
-                                            if (colSumByNumber) i = ColSumNames.IndexOf(ce.ToString());
+                                            if (colSumByNumberGroup) i = ColSumNames.IndexOf(ce.ToString());
                                             else i = ColSumNames.IndexOf(dt.Columns[ce].ColumnName);
                                             decimal decsum = Convert.ToDecimal(ColSumGroupValue[i]);
 

@@ -1,7 +1,7 @@
-// Post-build step for Mono (part of the stand-in for the web part framework that Mono's System.Web
-// lacks): points an assembly's references to exactly the types that the stand-in assembly holds,
-// from System.Web to the stand-in, and to nothing else.
-// Usage: Retarget <assembly to rewrite> <stand-in assembly>
+// Post-build step for Mono (part of the stand-ins for what Mono's framework lacks: stubs/WebParts,
+// stubs/OleDb): points an assembly's references to exactly the types that each stand-in assembly
+// holds at that stand-in, and to nothing else.
+// Usage: Retarget <assembly to rewrite> <stand-in assembly>...
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,18 +12,23 @@ class Program
 {
     static int Main(string[] args)
     {
-        AssemblyDefinition standIn = AssemblyDefinition.ReadAssembly(args[1]);
-        HashSet<string> types = new HashSet<string>(standIn.MainModule.Types.Where(t => t.IsPublic).Select(t => t.FullName));
+        Dictionary<string, AssemblyNameDefinition> standIns = new Dictionary<string, AssemblyNameDefinition>();
+        foreach (string path in args.Skip(1))
+        {
+            AssemblyDefinition standIn = AssemblyDefinition.ReadAssembly(path);
+            foreach (TypeDefinition type in standIn.MainModule.Types.Where(t => t.IsPublic)) standIns[type.FullName] = standIn.Name;
+        }
         byte[] image = File.ReadAllBytes(args[0]);
         using (AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly(new MemoryStream(image)))
         {
             ModuleDefinition module = assembly.MainModule;
-            AssemblyNameReference target = module.AssemblyReferences.FirstOrDefault(r => r.Name == standIn.Name.Name);
             int count = 0;
             foreach (TypeReference type in module.GetTypeReferences())
             {
-                if (type.Scope.Name == "System.Web" && types.Contains(type.FullName))
+                AssemblyNameDefinition standIn;
+                if (standIns.TryGetValue(type.FullName, out standIn) && type.Scope.Name != standIn.Name)
                 {
+                    AssemblyNameReference target = module.AssemblyReferences.FirstOrDefault(r => r.Name == standIn.Name);
                     if (target == null)
                     {
                         target = AssemblyNameReference.Parse(standIn.FullName);
@@ -34,7 +39,7 @@ class Program
                 }
             }
             if (count > 0) assembly.Write(args[0]);
-            Console.WriteLine("Retarget: " + count + " type reference(s) of " + Path.GetFileName(args[0]) + " now point at " + standIn.Name.Name);
+            Console.WriteLine("Retarget: " + count + " type reference(s) of " + Path.GetFileName(args[0]) + " now point at the stand-ins");
         }
         return 0;
     }

@@ -24,13 +24,14 @@ CREATE TABLE orders (
   shipped boolean,
   email varchar(60),
   website varchar(80),
-  owner varchar(20));
+  owner varchar(20),
+  note varchar(60));
 INSERT INTO orders VALUES
-  (1, 'Alpine Foods', 'North', 'Cheese', 10, 4.50, 45.00, '2026-01-05', true, 'anna@alpine.example', 'http://alpine.example', 'jdoe'),
-  (2, 'Alpine Foods', 'North', 'Chocolate', 3, 12.00, 36.00, '2026-01-20', false, 'anna@alpine.example', 'http://alpine.example', 'asmith'),
-  (3, 'Baltic Trade', 'South', 'Amber', 1, 250.00, 250.00, '2026-02-11', true, 'boris@baltic.example', 'http://baltic.example', 'jdoe'),
-  (4, 'Baltic Trade', 'West', 'Fish', 20, 2.25, -45.00, '2026-03-02', false, 'boris@baltic.example', 'http://baltic.example', 'asmith'),
-  (5, 'Coastal Goods', 'West', 'Wine', 6, 18.00, 108.00, '2026-03-15', true, 'carla@coastal.example', 'http://coastal.example', 'jdoe');
+  (1, 'Alpine Foods', 'North', 'Cheese', 10, 4.50, 45.00, '2026-01-05', true, 'anna@alpine.example', 'http://alpine.example', 'jdoe', 'Order {id} of {customer}'),
+  (2, 'Alpine Foods', 'North', 'Chocolate', 3, 12.00, 36.00, '2026-01-20', false, 'anna@alpine.example', 'http://alpine.example', 'asmith', 'Order {id} of {customer}'),
+  (3, 'Baltic Trade', 'South', 'Amber', 1, 250.00, 250.00, '2026-02-11', true, 'boris@baltic.example', 'http://baltic.example', 'jdoe', 'Order {id} of {customer}'),
+  (4, 'Baltic Trade', 'West', 'Fish', 20, 2.25, -45.00, '2026-03-02', false, 'boris@baltic.example', 'http://baltic.example', 'asmith', 'Order {id} of {customer}'),
+  (5, 'Coastal Goods', 'West', 'Wine', 6, 18.00, 108.00, '2026-03-15', true, 'carla@coastal.example', 'http://coastal.example', 'jdoe', 'Order {id} of {customer}');
 
 CREATE TABLE views (id int PRIMARY KEY, name varchar(40), query text, sort varchar(40), description varchar(80),
   search varchar(80), viewer varchar(80), options varchar(80), footer varchar(80), fields varchar(80), position varchar(20), extra varchar(40));

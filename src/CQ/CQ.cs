@@ -946,6 +946,7 @@ namespace BrideRel {
 					if(execOk && dt.Rows.Count > 0) {
 						foreach(DataRowView rv in dt.DefaultView) {
 							myFilterField = rv[0].ToString();
+							_valueField = dt.Columns[0].ColumnName;
 							if(trace) traceLog += "<li>Value as Field Connection Provider=" + myFilterField;
 							break;
 						}

@@ -1,0 +1,20 @@
+<%@ Page Language="C#" %>
+<%@ Register Assembly="WebParts" Namespace="System.Web.UI.WebControls.WebParts" TagPrefix="wp" %>
+<%@ Register Assembly="BrideRel" Namespace="BrideRel" TagPrefix="aesv" %>
+<!DOCTYPE html>
+<html>
+<head runat="server"><title>BrideRel example: column formats</title></head>
+<body>
+<form id="form1" runat="server">
+<wp:WebPartManager ID="wpm" runat="server" />
+<p><a href="default.aspx">Orders</a></p>
+
+<h2>Column formats, widths, names, header groups, negative numbers</h2>
+<aesv:ZALRERA ID="Formats" runat="server" Title="Formats" StrConnection="[DemoOdbc]"
+  Query="SELECT id, customer, region, quantity, price, price * quantity AS total, amount, orderdate, shipped, email, note, website FROM orders ORDER BY id"
+  Xformations="customer:&lt;b&gt;{v}&lt;/b&gt;;region:[West=color:red|North=~N!];quantity:css=color:blue,font-weight:bold;price:{num=#,##0.0};total:{C};orderdate:{date=yyyy-MM-dd};shipped:boolean[Yes|No];email:mail;note:template"
+  ColumnWidths="id:0;customer:160" ColumnNames="customer=Client;amount=Total Amount"
+  HeaderCSS="color:navy;|Order:2/silver;Figures:4/yellow;Details:5/white" Options="negativestyle=color:red" />
+</form>
+</body>
+</html>

@@ -20,8 +20,8 @@
 
 <h2>Orders on SQL Server</h2>
 <aesv:ZALRERA ID="SqlOrders" runat="server" Title="SQL Orders" StrConnection="[DemoSql]"
-  Query="SELECT id, customer, product, quantity, shipped FROM orders ORDER BY id"
-  Xformations="customer:select city from customers where customer={v};id:update=ship_order,@id={v},@by={uid}|Ship #{v}" />
+  Query="SELECT id, customer, product, owner FROM orders ORDER BY id"
+  Xformations="customer:select city from customers where customer={v};id:update=assign_order,@id={v},@owner={uid}|Take #{v}" />
 </form>
 </body>
 </html>

@@ -48,7 +48,7 @@ RETURNS TABLE (id int, customer varchar, quantity int) AS $$
   SELECT o.id, o.customer, o.quantity FROM orders o WHERE o.region = $1 AND o.quantity >= $2 ORDER BY o.id
 $$ LANGUAGE sql;
 
--- the stored procedure of the update callback "update=ship_order,@id={v},@by={uid}"
-CREATE OR REPLACE FUNCTION ship_order(id varchar, "by" varchar) RETURNS void AS $$
-  UPDATE orders SET shipped = true, owner = $2 WHERE orders.id = $1::int
+-- the stored procedure of the update callback "update=assign_order,@id={v},@owner={uid}"
+CREATE OR REPLACE FUNCTION assign_order(id varchar, owner varchar) RETURNS void AS $$
+  UPDATE orders SET owner = $2 WHERE orders.id = $1::int
 $$ LANGUAGE sql;

@@ -13,7 +13,7 @@
 <aesv:ZALRERA ID="Filters" runat="server" Title="Filters" StrConnection="[DemoOdbc]"
   Query="SELECT id, customer, region, product, orderdate FROM orders ORDER BY id"
   SearchFilter="customer;!product;*region;@region;#orderdate;%orderdate=All¦2026/02/01"
-  SearchFilterButton="Search" SearchFilterReset="Reset" HeaderText="Customer [customer], region [region]" />
+  SearchFilterButton="Search" SearchFilterReset="Reset" HeaderText="Customer [customer], region [region]" Options="columnselector=1" />
 
 <h2>SQL lookup combos, cascaded, on SQL Server</h2>
 <aesv:ZALRERA ID="Lookups" runat="server" Title="Lookups" StrConnection="[DemoSql]"

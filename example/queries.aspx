@@ -9,9 +9,9 @@
 <wp:WebPartManager ID="wpm" runat="server" />
 <p><a href="default.aspx">Orders</a></p>
 
-<h2>Placeholders: {uid}, {uid@}, {userid}, {url1}, a query string or property bag value, {more=N}</h2>
+<h2>Placeholders: {uid}, {uid@}, {userid}, {locale}, {url1}, a query string or property bag value, {more=N}</h2>
 <aesv:ZALRERA ID="Placeholders" runat="server" Title="Placeholders" StrConnection="[DemoOdbc]" CacheDuration="0"
-  Query="SELECT id, '{uid}' AS who, '{uid@}' AS login, {userid} AS userid, '{url1}' AS page, {more=6}customer FROM orders WHERE region = '{DefaultRegion}' ORDER BY id" />
+  Query="SELECT id, '{uid}' AS who, '{uid@}' AS login, {userid} AS userid, {locale} AS locale, '{url1}' AS page, {more=6}customer FROM orders WHERE region = '{DefaultRegion}' ORDER BY id" />
 
 <h2>Required parameter {!customer}</h2>
 <aesv:ZALRERA ID="Required" runat="server" Title="Required" StrConnection="[DemoOdbc]"
@@ -28,6 +28,9 @@
 <aesv:ZALRERA ID="View" runat="server" Title="View" StrConnection="[DemoSql]" Query="view=Shipped" />
 <aesv:ZALRERA ID="ViewById" runat="server" Title="View by ID" StrConnection="[DemoSql]" Query="v=3" />
 <aesv:ZALRERA ID="Report" runat="server" Title="Report" StrConnection="[DemoSql]" Query="view=Reports:ByRegion" />
+
+<h2>Property mapping: the query comes from "\Features\BrideRel\Mapped Orders.txt" beside the site</h2>
+<aesv:ZALRERA ID="Mapped" runat="server" Title="Mapped Orders" StrConnection="[DemoOdbc]" Query="SELECT id, customer FROM orders ORDER BY id" />
 
 <h2>OLE DB (a Windows component: ends in the web part's error message here)</h2>
 <aesv:ZALRERA ID="OleDb" runat="server" Title="OLE DB" StrConnection="Provider=Microsoft.ACE.OLEDB.12.0;Data Source=orders.xlsx" Query="SELECT * FROM [Sheet1$]" />

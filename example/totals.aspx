@@ -9,10 +9,10 @@
 <wp:WebPartManager ID="wpm" runat="server" />
 <p><a href="default.aspx">Orders</a></p>
 
-<h2>Totals, sorting, paging</h2>
+<h2>Totals, sorting, paging, export</h2>
 <aesv:ZALRERA ID="Totals" runat="server" Title="Totals" StrConnection="[DemoOdbc]"
-  Query="SELECT customer, quantity, amount FROM orders ORDER BY id" TotalColumns="quantity;amount"
-  AllowSorting="true" PageSize="2" />
+  Query="SELECT customer, quantity, amount, shipped FROM orders ORDER BY id" TotalColumns="quantity;amount"
+  AllowSorting="true" PageSize="2" ExportEnabled="true" />
 
 <h2>Averages</h2>
 <aesv:ZALRERA ID="Averages" runat="server" Title="Averages" StrConnection="[DemoOdbc]"

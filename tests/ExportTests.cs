@@ -1,0 +1,42 @@
+using System.Net;
+using System.Text;
+using Xunit;
+
+// job 6: export to CSV
+public class ExportTests
+{
+    static string Export(string pathAndQuery, string part, out WebHeaderCollection headers)
+    {
+        byte[] csv = Site.Post(pathAndQuery, Site.Get(pathAndQuery), part + "$ExportButton", "", new string[0], out headers);
+        return Encoding.UTF8.GetString(csv);
+    }
+
+    [Fact]
+    public void ExportGivesTheRowsWithTheSeparatorAndSkippedColumns()
+    {
+        WebHeaderCollection headers;
+        // Orders: CSVSeparator ";" and exportskipcolumns=orderdate
+        string csv = Export("default.aspx", "OdbcOrders", out headers);
+        Assert.Equal("attachment;filename=Orders.csv", headers["content-disposition"]);
+        Assert.StartsWith("id;customer;region;amount\n1;Alpine Foods;North;45.00\n2;Alpine Foods;North;36.00\n", csv);
+    }
+
+    [Fact]
+    public void ExportMapsBooleansAndAddsTheTotalsRow()
+    {
+        WebHeaderCollection headers;
+        string csv = Export("totals.aspx?options=exportboolean=Y;N&csvseparator=%09/txt", "Totals", out headers);
+        Assert.Equal("attachment;filename=Totals.txt", headers["content-disposition"]);
+        Assert.Equal("customer\tquantity\tamount\tshipped\nAlpine Foods\t10\t45.00\tY\nAlpine Foods\t3\t36.00\tN\nBaltic Trade\t1\t250.00\tY\n"
+            + "Baltic Trade\t20\t-45.00\tN\nCoastal Goods\t6\t108.00\tY\nTotal\t40\t394.00\t\n", csv);
+    }
+
+    [Fact]
+    public void Utf8ExportStartsWithTheByteOrderMark()
+    {
+        WebHeaderCollection headers;
+        string csv = Export("totals.aspx?csvseparator=,/utf-8", "Totals", out headers);
+        Assert.Equal("text/csv", headers["Content-Type"]);
+        Assert.StartsWith("\uFEFFcustomer,quantity,amount,shipped\n", csv);
+    }
+}

@@ -1,0 +1,29 @@
+using Xunit;
+
+// job 3: column formatting, widths, names, header groups, negative numbers
+public class FormatTests
+{
+    static readonly string html = Site.Part(Site.Get("formats.aspx"), "Formats");
+
+    [Fact]
+    public void ColumnFormatsShapeTheCells()
+    {
+        // order 4: {v}, conditional, css=, {num=}, {C}, negative style, {date=}, boolean[], mail, template, link
+        Assert.Contains("<td><b>Baltic Trade</b></td><td style=\"color:red\">West</td><td align=\"right\" style=\"color:blue;font-weight:bold\">20</td>"
+            + "<td align=\"right\">2.3</td><td align=\"right\">$45.00</td><td align=\"right\"><span style='color:red'>-45.00</span></td>"
+            + "<td align=\"right\">2026-03-02</td><td>No</td><td><a href='mailto:boris@baltic.example'><img src='/_layouts/images/msg16.gif' hspace=9 border=0></a></td>"
+            + "<td>Order 4 of Baltic Trade</td><td><a href='http://baltic.example'>baltic.example</a></td>", html);
+        // the conditional's ~ replacement, and boolean's true text
+        Assert.Contains("<td>N!</td>", html);
+        Assert.Contains("<td>Yes</td>", html);
+    }
+
+    [Fact]
+    public void WidthsNamesAndHeaderGroupsShapeTheHeader()
+    {
+        Assert.Contains("<td align=\"center\" colspan=\"2\" style=\"color:navy;background-color:silver;\">Order</td><td align=\"center\" colspan=\"4\"", html);
+        // id is hidden (width 0), customer is 160 pixels wide and named Client
+        Assert.Contains("<tr class=\"AESVgridHeader\" align=\"left\">\n\t\t\t\t<th align=\"left\" scope=\"col\" style=\"font-weight:normal;width:160px;color:navy;\">Client</th>", html.Replace("\r", ""));
+        Assert.Contains(">Total Amount</th>", html);
+    }
+}

@@ -1,0 +1,107 @@
+using System;
+using System.Linq;
+using Xunit;
+
+// job 1: the grid from a SQL query, and job 9 (views) and 13 (tile mode, property mapping)
+public class GridTests
+{
+    [Fact]
+    public void OdbcGridShowsTheRowsOnceThePasswordReachesPwd()
+    {
+        // the connection string's Pwd={pwd} takes the Password property, kept as InnerPassword after the first visit
+        string html = Site.Get("default.aspx");
+        Assert.Equal(new[] { "id|customer|region|amount|orderdate", "1|Alpine Foods|North|45.00|1/5/2026 12:00:00 AM" }, Site.Rows(html, "OdbcOrders").Take(2));
+        Assert.Equal(5, Site.Rows(html, "OdbcOrders").Count - 1);
+    }
+
+    [Fact]
+    public void SqlServerGridLooksUpColumnFormatsWithSelect()
+    {
+        string html = Site.Get("default.aspx");
+        Assert.Equal("id|customer|product|owner", Site.Rows(html, "SqlOrders")[0]);
+        Assert.Equal("Take #3|Riga|Amber|jdoe", Site.Rows(html, "SqlOrders")[3]);
+    }
+
+    [Fact]
+    public void QueryPlaceholdersTakeTheUserThePageAndParameters()
+    {
+        string html = Site.Get("queries.aspx");
+        // {DefaultRegion} from the web's property bag, {more=6} shortens the customer
+        Assert.Equal(new[] { "id|who|login|userid|locale|page|customer", "4|jdoe|jdoe|7|1033|queries.aspx|Baltic…", "5|jdoe|jdoe|7|1033|queries.aspx|Coasta…" }, Site.Rows(html, "Placeholders"));
+        // the query string wins over the property bag
+        Assert.Equal(new[] { "1", "2" }, Site.Rows(Site.Get("queries.aspx?DefaultRegion=North"), "Placeholders").Skip(1).Select(r => r.Split('|')[0]));
+    }
+
+    [Fact]
+    public void RequiredParameterHoldsTheQueryBackUntilGiven()
+    {
+        Assert.Empty(Site.Rows(Site.Get("queries.aspx"), "Required"));
+        Assert.Equal(new[] { "id|product", "3|Amber", "4|Fish" }, Site.Rows(Site.Get("queries.aspx?customer=Baltic%20Trade"), "Required"));
+    }
+
+    [Fact]
+    public void GlobalQueryComesFromWebConfigAndIsServedFromTheCache()
+    {
+        Site.Get("queries.aspx");
+        string html = Site.Get("queries.aspx?AEtrace=1");
+        Assert.Equal(new[] { "1", "3", "5" }, Site.Rows(html, "Global").Skip(1).Select(r => r.Split('|')[0]));
+        Assert.Contains("Data Table from Cache", Site.Part(html, "Global"));
+        Assert.DoesNotContain("Data Table from Cache", Site.Part(Site.Get("queries.aspx?AEtrace=1&cache=0"), "Global"));
+    }
+
+    [Fact]
+    public void StoredProcedureRunsWithItsParameters()
+    {
+        Assert.Equal(new[] { "id|customer|quantity", "4|Baltic Trade|20", "5|Coastal Goods|6" }, Site.Rows(Site.Get("queries.aspx"), "Procedure"));
+    }
+
+    [Fact]
+    public void ViewsAndReportsGiveTheQuery()
+    {
+        string html = Site.Get("queries.aspx");
+        string[] shipped = { "id|customer|amount", "5|Coastal Goods|108.00", "3|Baltic Trade|250.00", "1|Alpine Foods|45.00" };
+        Assert.Equal(shipped, Site.Rows(html, "View"));
+        Assert.Equal(shipped, Site.Rows(html, "ViewById"));
+        // the report groups by its first column, which is hidden
+        Assert.Equal("customer|amount", Site.Rows(html, "Report")[0]);
+    }
+
+    [Fact]
+    public void ProblemsShowAsTheWebPartsOwnMessages()
+    {
+        string html = Site.Get("queries.aspx");
+        Assert.Contains("No Connection string specified!", Site.Part(html, "NoConnection"));
+        Assert.Contains("No SQL SELECT Statement specified!", Site.Part(html, "NoQuery"));
+        Assert.Contains("SQL Execute Error: column \"nosuchcolumn\" does not exist", Site.Part(html, "BadSql"));
+        Assert.Contains("SQL Execute Error: The 'Microsoft.ACE.OLEDB.12.0' provider is not registered on the local machine.", Site.Part(html, "OleDb"));
+    }
+
+    [Fact]
+    public void OptionsSetTheRowsMessageFilterAndPager()
+    {
+        string html = Site.Get("totals.aspx?options=rowsmessage=Page {page}: {count} of {total}|filter=customer <> 'Alpine Foods'|pagermode=1");
+        Assert.Contains("Page 1: 2 of 3", Site.Part(html, "Totals"));
+        Assert.Equal("Baltic Trade|1|250.00|", Site.Rows(html, "Totals")[1]);
+        Assert.Contains("Page$Next&#39;)\">&nbsp;>&nbsp;</a>", Site.Part(html, "Totals"));
+        Assert.Contains("Nothing here", Site.Part(Site.Get("totals.aspx?options=filter=customer = 'Nobody'|emptytext=Nothing here"), "Totals"));
+    }
+
+    [Fact]
+    public void BadFilterExpressionShowsAsTheWebPartsError()
+    {
+        Assert.Contains("Filter Expression Error <b>quantity >> 2</b>", Site.Part(Site.Get("totals.aspx?options=filter=quantity >> 2"), "Totals"));
+    }
+
+    [Fact]
+    public void TileModeTakesTheQueryAndConnectionFromTheQueryString()
+    {
+        string html = Site.Get("queries.aspx?wp=1&query=" + Uri.EscapeDataString("SELECT id, product FROM orders WHERE id < 3 ORDER BY id") + "&connection=[DemoSql]");
+        Assert.Equal(new[] { "id|product", "1|Cheese", "2|Chocolate" }, Site.Rows(html, "Required"));
+    }
+
+    [Fact]
+    public void PropertyMappingFileOverridesTheQuery()
+    {
+        Assert.Equal(new[] { "id|Client|region", "3|Baltic Trade|South" }, Site.Rows(Site.Get("queries.aspx"), "Mapped"));
+    }
+}

@@ -1,0 +1,47 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+// job 7: header and footer, print, add new record, page reload, refresh, column selector; job 8: update callback
+public class PageTests
+{
+    [Fact]
+    public void HeaderAndFooterResolveTheirTokens()
+    {
+        string html = Site.Part(Site.Get("default.aspx"), "OdbcOrders");
+        Assert.Contains("Orders seen by jdoe, first customer Alpine Foods", html);
+        Assert.Contains("Listed on " + DateTime.Today.ToString("d", new CultureInfo("en-US")), html);
+    }
+
+    [Fact]
+    public void PrintAddNewReloadAndRefreshLinks()
+    {
+        string html = Site.Part(Site.Get("default.aspx"), "OdbcOrders");
+        Assert.Matches("<div id='AESVgrid(\\d+)'>.*<a class='ms-addnew AESVprint' ID='print' href='javascript:printGrid\\(\"AESVgrid\\1\"\\);'>Print..</a>", html.Replace("\n", ""));
+        Assert.Contains("<a class='AESVnewlink' ID='idHomePageNewLink' href='http://127.0.0.1:", html);
+        Assert.Contains("/default.aspx?addNew=1' target='_self'>Add new record</a>", html);
+        Assert.Matches("AESVtimer=setTimeout\\(\"AESVpageReload\\d+\\(\\);\",300000\\);", html);
+        Assert.Contains("onclick=\"javascript:__doPostBack('__AESVrefreshOdbcOrders');\"", html);
+    }
+
+    [Fact]
+    public void ColumnSelectorHidesTheColumnsPostedBack()
+    {
+        string html = Site.Get("filters.aspx");
+        Assert.Contains("SQLColumns.aspx?columns=id,customer,region,product,orderdate,&select=11111", html);
+        html = Site.PostBack("filters.aspx", html, "__AESVcolumnselect", "", "Filters$AESQselectedColumns=10011");
+        Assert.Equal("id|product|orderdate", Site.Rows(html, "Filters")[0]);
+    }
+
+    [Fact]
+    public void UpdateLinkRunsTheProcedureAndTheGridShowsTheChange()
+    {
+        string html = Site.Get("default.aspx");
+        Assert.Equal("Take #4|Riga|Fish|asmith", Site.Rows(html, "SqlOrders")[4]);
+        Match link = Regex.Match(html, "__doPostBack\\('(__AESVupdateSqlOrders)', '(assign_order,@id=4,@owner=\\{uid\\})'\\)");
+        html = Site.PostBack("default.aspx", html, link.Groups[1].Value, link.Groups[2].Value);
+        Assert.Equal("Take #4|Riga|Fish|jdoe", Site.Rows(html, "SqlOrders")[4]);
+    }
+}

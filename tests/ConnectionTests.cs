@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls.WebParts;
@@ -7,10 +8,11 @@ using BrideRel;
 using Microsoft.SharePoint.WebPartPages;
 using Xunit;
 
+// job 10: web part connections, made the way SharePoint's web part manager makes them
 public class ConnectionTests
 {
     // a part of the example's demo database, in its evaluation (the owner placed it a day ago)
-    static ZALRERA Part(Page page, string id, string query)
+    public static ZALRERA Part(Page page, string id, string query)
     {
         HtmlForm form = new HtmlForm();
         page.Controls.Add(form);
@@ -55,11 +57,81 @@ public class ConnectionTests
         }
     }
 
+    public class SeveralFilterValues : Page
+    {
+        protected override void OnInit(EventArgs e)
+        {
+            FilterProvider provider = new FilterProvider { Values = new[] { "North", "West" } };
+            Part(this, "Consumer", "SELECT id FROM orders WHERE region IN ('{1}') ORDER BY id").SetConsumerFilterConnection(provider);
+        }
+    }
+
     [Fact]
-    public void FilterValuesConsumerTakesOneValue()
+    public void FilterValuesConsumerTakesOneValueOrSeveral()
     {
         string html = Host.Render<OneFilterValue>();
         Assert.Equal(new[] { "id", "3" }, Site.Rows(html, "Consumer"));
         Assert.Contains("parameters 30", html);
+        Assert.Equal(new[] { "id", "1", "2", "4", "5" }, Site.Rows(Host.Render<SeveralFilterValues>(), "Consumer"));
+    }
+
+    // SharePoint's list web part, as an IWebPartField provider
+    public class FieldProvider : IWebPartField
+    {
+        public PropertyDescriptor Schema
+        {
+            get { return TypeDescriptor.GetProperties(new { customer = "" })[0]; }
+        }
+
+        public void GetFieldValue(FieldCallback callback)
+        {
+            callback("Coastal Goods");
+        }
+    }
+
+    public class FieldConsumer : Page
+    {
+        protected override void OnInit(EventArgs e)
+        {
+            Part(this, "Consumer", "SELECT id FROM orders WHERE customer = '{1}' ORDER BY id").SetConnectionInterface(new FieldProvider());
+        }
+    }
+
+    [Fact]
+    public void FieldConsumerPutsTheFieldValueIntoTheQuery()
+    {
+        Assert.Equal(new[] { "id", "5" }, Site.Rows(Host.Render<FieldConsumer>(), "Consumer"));
+    }
+
+    public class FieldProviderPage : Page
+    {
+        ZALRERA provider;
+
+        protected override void OnInit(EventArgs e)
+        {
+            provider = Part(this, "Provider", "SELECT region, id FROM orders WHERE id > 2 ORDER BY id");
+        }
+
+        // a consumer, once the provider has its data
+        protected override void OnPreRenderComplete(EventArgs e)
+        {
+            ITransformableFilterValues field = provider.SetFieldConnectionInterface();
+            Controls.Add(new LiteralControl("<h2>" + field.ParameterName + "=" + string.Join(",", field.ParameterValues) + "</h2>"));
+        }
+    }
+
+    [Fact]
+    public void FieldProviderNamesItsFieldAndGivesTheFirstRowsValue()
+    {
+        Assert.Contains("<h2>region=South</h2>", Host.Render<FieldProviderPage>());
+    }
+
+    [Fact]
+    public void RowConnectionGivesTheMastersValuesToTheDetailsQuery()
+    {
+        Assert.Equal(new[] { "id|product|amount", "1|Cheese|45.00", "2|Chocolate|36.00" }, Site.Rows(Site.Get("connections.aspx"), "CustomerOrders"));
+        string html = Site.Get("connections.aspx?city=R");
+        Assert.Equal(new[] { "customer|city", "Baltic Trade|Riga" }, Site.Rows(html, "Customers"));
+        Assert.Equal(new[] { "id|product|amount", "3|Amber|250.00", "4|Fish|-45.00" }, Site.Rows(html, "CustomerOrders"));
     }
 }

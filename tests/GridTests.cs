@@ -12,6 +12,8 @@ public class GridTests
         string html = Site.Get("default.aspx");
         Assert.Equal(new[] { "id|customer|region|amount|orderdate", "1|Alpine Foods|North|45.00|1/5/2026 12:00:00 AM" }, Site.Rows(html, "OdbcOrders").Take(2));
         Assert.Equal(5, Site.Rows(html, "OdbcOrders").Count - 1);
+        // the evaluation started on the owner's first visit
+        Assert.Contains("30 day Evaluation period: 30 days left", Site.Part(html, "OdbcOrders"));
     }
 
     [Fact]

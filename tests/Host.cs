@@ -31,7 +31,14 @@ public class Host : MarshalByRefObject
         HttpContext context = new HttpContext(new Request("default.aspx", query, output));
         context.User = new GenericPrincipal(new GenericIdentity(@"CONTOSO\jdoe"), new string[0]);
         HttpContext.Current = context;
-        ((IHttpHandler)Activator.CreateInstance(pageType)).ProcessRequest(context);
+        try
+        {
+            ((IHttpHandler)Activator.CreateInstance(pageType)).ProcessRequest(context);
+        }
+        catch (Exception ex)
+        {
+            return ex.ToString();
+        }
         context.Response.Flush();
         return output.ToString();
     }

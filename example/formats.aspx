@@ -15,6 +15,12 @@
   Xformations="customer:&lt;b&gt;{v}&lt;/b&gt;;region:[West=color:red|North=~N!];quantity:css=color:blue,font-weight:bold;price:{num=#,##0.0};total:{C};orderdate:{date=yyyy-MM-dd};shipped:boolean[Yes|No];email:mail;note:template"
   ColumnWidths="id:0;customer:160" ColumnNames="customer=Client;amount=Total Amount"
   HeaderCSS="color:navy;|Order:2/silver;Figures:4/yellow;Details:5/white" Options="negativestyle=color:red" />
+
+<h2>Numbers, links and dialogs</h2>
+<aesv:ZALRERA ID="Links" runat="server" Title="Links" StrConnection="[DemoSql]"
+  Query="SELECT id, customer, quantity, price, amount / 1000 AS share, region, orderdate, product, email, website FROM orders WHERE id &lt; 3 ORDER BY id"
+  Xformations="id:detailpopup|Edit|Edit order;customer:addnewpopup=&amp;customer={customer}|New|New order;quantity:{i} pcs.;price:{M};share:{%};region:{globalformat};orderdate:{newflag=orderdate};product:dialog=/_layouts/BrideRel/Product.aspx?p={v}|{v}..;email:send=Orders;website:{blob=website}"
+  Options="globalformat=North:color:green|newflagdays=400" />
 </form>
 </body>
 </html>

@@ -26,4 +26,20 @@ public class FormatTests
         Assert.Contains("<tr class=\"AESVgridHeader\" align=\"left\">\n\t\t\t\t<th align=\"left\" scope=\"col\" style=\"font-weight:normal;width:160px;color:navy;\">Client</th>", html.Replace("\r", ""));
         Assert.Contains(">Total Amount</th>", html);
     }
+
+    [Fact]
+    public void NumberFormatsAndLinksToDialogsRenderAsBuilt()
+    {
+        string html = Site.Part(Site.Get("formats.aspx"), "Links");
+        // detailpopup and addnewpopup open the SQL Edit dialog with the row's values
+        Assert.Contains("ZALRERAEdit.aspx?key=Links&AESEId=1', title:'Edit order', dialogReturnValueCallback:SQLRefreshCallback})} tdql1();\" href=\"#\">Edit</a>", html);
+        Assert.Contains("AddNew=1&customer=Alpine Foods', title:'New order'", html);
+        // {i}, {M}, {%}, {globalformat}, {newflag=}
+        Assert.Contains("<td align=\"right\">10 pcs.</td><td align=\"right\">4.50</td><td align=\"right\">4.5%</td><td style=\"color:green\">North</td>"
+            + "<td align=\"right\">1/5/2026 12:00:00 AM<img src='/_layouts/1033/images/new.gif'", html);
+        // dialog=, send=, {blob=}
+        Assert.Contains("showModalDialog({url:'/_layouts/BrideRel/Product.aspx?p=Cheese', title:'Edit'", html);
+        Assert.Contains("/_layouts/15/BrideRel/AESendItem.aspx?List=Orders&ID=anna@alpine.example', title:'Send Item'", html);
+        Assert.Contains("/_layouts/BrideRel/SQLBlob.aspx?blobid=http://alpine.example&key=Links&blobcolumn=website</td>", html);
+    }
 }

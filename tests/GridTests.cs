@@ -52,6 +52,14 @@ public class GridTests
     }
 
     [Fact]
+    public void ElevatedQueriesRunThroughSPSecurity()
+    {
+        string html = Site.Part(Site.Get("queries.aspx?options=elevated=1|trace=1&cache=0"), "Global");
+        Assert.Contains("<li>Executed elevated", html);
+        Assert.Equal(4, Site.Rows(html, "Global").Count);
+    }
+
+    [Fact]
     public void StoredProcedureRunsWithItsParameters()
     {
         Assert.Equal(new[] { "id|customer|quantity", "4|Baltic Trade|20", "5|Coastal Goods|6" }, Site.Rows(Site.Get("queries.aspx"), "Procedure"));

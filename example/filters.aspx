@@ -20,9 +20,9 @@
   Query="SELECT id, customer, region FROM orders ORDER BY id"
   SearchFilter="@region\select upper(name), name from regions order by name;@customer\select customer, customer from orders where region = '{@region}' group by customer" />
 
-<h2>Preset value, {f:col} in the SQL, held back until a filter is set</h2>
+<h2>Preset value, {fu:col} and {f:col} in the SQL, held back until a filter is set</h2>
 <aesv:ZALRERA ID="Presets" runat="server" Title="Presets" StrConnection="[DemoOdbc]"
-  Query="SELECT id, customer, region FROM orders WHERE upper(customer) LIKE '{fu:customer}%' ORDER BY id"
+  Query="SELECT id, customer, region FROM orders WHERE upper(customer) LIKE '{fu:customer}%' AND region LIKE '{f:region}%' ORDER BY id"
   SearchFilter="customer;region=West" SearchFilterButton="Search" />
 <aesv:ZALRERA ID="HeldBack" runat="server" Title="Held back" StrConnection="[DemoOdbc]"
   Query="SELECT id, customer FROM orders ORDER BY id" SearchFilter="customer" SearchFilterButton="Search" ShowAll="false" />

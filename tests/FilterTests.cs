@@ -65,7 +65,7 @@ public class FilterTests
     [Fact]
     public void PresetFiltersAndSqlPlaceholders()
     {
-        // region=West is preset; {fu:customer} puts the upper-cased text into the SQL
+        // region=West is preset; {fu:customer} and {f:region} put the upper-cased and the plain text into the SQL
         Assert.Equal(new[] { "4", "5" }, Ids(Site.Get("filters.aspx"), "Presets"));
         string html = Site.PostBack("filters.aspx", Site.Get("filters.aspx"), "", "", "Presets$AESQPresetstbox0=b", "Presets$AESQPresetstbox1=", "Presets$AESVFilterButton= Search ");
         Assert.Equal(new[] { "3", "4" }, Ids(html, "Presets"));

@@ -42,4 +42,12 @@ public class FormatTests
         Assert.Contains("/_layouts/15/BrideRel/AESendItem.aspx?List=Orders&ID=anna@alpine.example', title:'Send Item'", html);
         Assert.Contains("/_layouts/BrideRel/SQLBlob.aspx?blobid=http://alpine.example&key=Links&blobcolumn=website</td>", html);
     }
+
+    [Fact]
+    public void EditLinksShowOnlyToMembersOfTheEditorsGroup()
+    {
+        Assert.Contains("title:'Edit order'", Site.Part(Site.Get("formats.aspx?options=editors=Order Editors"), "Links"));
+        Assert.DoesNotContain("title:'Edit order'", Site.Part(Site.Get("formats.aspx?options=editors=Auditors"), "Links"));
+        Assert.Contains("SP Group '<b>Nobody</b>' Error", Site.Part(Site.Get("formats.aspx?options=editors=Nobody"), "Links"));
+    }
 }

@@ -73,7 +73,9 @@ public class GridTests
         Assert.Equal(shipped, Site.Rows(html, "View"));
         Assert.Equal(shipped, Site.Rows(html, "ViewById"));
         // the report groups by its first column, which is hidden
-        Assert.Equal("customer|amount", Site.Rows(html, "Report")[0]);
+        var report = Site.Rows(html, "Report");
+        Assert.Equal("customer|amount", report[0]);
+        Assert.Equal("Total:|394.00", report[report.Count - 1]);
     }
 
     [Fact]

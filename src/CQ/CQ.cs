@@ -626,6 +626,7 @@ namespace BrideRel {
 												string vt = drvw["Totals"].ToString();
 												if(!string.IsNullOrEmpty(vt)) {
 													ColSumNames.Add(vt);
+													totalColumns = vt;
 													ColSumValue.Add(0);
 													ColSumGroupValue.Add(0);
 													gridView.ShowFooter = true;

@@ -26,6 +26,10 @@
   SearchFilter="customer;region=West" SearchFilterButton="Search" />
 <aesv:ZALRERA ID="HeldBack" runat="server" Title="Held back" StrConnection="[DemoOdbc]"
   Query="SELECT id, customer FROM orders ORDER BY id" SearchFilter="customer" SearchFilterButton="Search" ShowAll="false" />
+
+<h2>One text box over several columns</h2>
+<aesv:ZALRERA ID="Columns" runat="server" Title="Columns" StrConnection="[DemoOdbc]"
+  Query="SELECT id, customer, product FROM orders ORDER BY id" SearchFilter="customer,product" SearchFilterButton="Search" />
 </form>
 </body>
 </html>

@@ -18,8 +18,8 @@
 
 <h2>Numbers, links and dialogs</h2>
 <aesv:ZALRERA ID="Links" runat="server" Title="Links" StrConnection="[DemoSql]"
-  Query="SELECT id, customer, quantity, price, amount / 1000 AS share, region, orderdate, product, email, website FROM orders WHERE id &lt; 3 ORDER BY id"
-  Xformations="id:detailpopup|Edit|Edit order;customer:addnewpopup=&amp;customer={customer}|New|New order;quantity:{i} pcs.;price:{M};share:{%};region:{globalformat};orderdate:{newflag=orderdate};product:dialog=/_layouts/BrideRel/Product.aspx?p={v}|{v}..;email:send=Orders;website:{blob=website}"
+  Query="SELECT id, customer, quantity, price, amount / 1000 AS share, region, orderdate, product, email, website, id AS sheet FROM orders WHERE id &lt; 3 ORDER BY id"
+  Xformations="id:detailpopup|Edit|Edit order;customer:addnewpopup=&amp;customer={customer}|New|New order;quantity:{i} pcs.;price:{M};share:{%};region:{globalformat};orderdate:{newflag=orderdate};product:dialog=/_layouts/BrideRel/Product.aspx?p={v}|{v}..;email:send=Orders;website:{blob=website};sheet:[popup:/_layouts/BrideRel/Product.aspx?id={v},w=400,h=300,n=Sheet]"
   Options="globalformat=North:color:green|newflagdays=400" />
 </form>
 </body>

@@ -726,7 +726,7 @@ namespace BrideRel
 
             if (null != objField && !(objField is DBNull))
             {
-                this.myField = (string)objField;
+                this.myField = objField.ToString();
                 if (this.trace)
                     this.traceLog += "<li>Value=" + this.myField;
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Data;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls.WebParts;
@@ -78,6 +79,8 @@ public class ConnectionTests
     // SharePoint's list web part, as an IWebPartField provider
     public class FieldProvider : IWebPartField
     {
+        public object Value = "Coastal Goods";
+
         public PropertyDescriptor Schema
         {
             get { return TypeDescriptor.GetProperties(new { customer = "" })[0]; }
@@ -85,7 +88,7 @@ public class ConnectionTests
 
         public void GetFieldValue(FieldCallback callback)
         {
-            callback("Coastal Goods");
+            callback(Value);
         }
     }
 
@@ -97,10 +100,20 @@ public class ConnectionTests
         }
     }
 
+    // a number field
+    public class NumberFieldConsumer : Page
+    {
+        protected override void OnInit(EventArgs e)
+        {
+            Part(this, "Consumer", "SELECT customer FROM orders WHERE id = {1}").SetConnectionInterface(new FieldProvider { Value = 4 });
+        }
+    }
+
     [Fact]
     public void FieldConsumerPutsTheFieldValueIntoTheQuery()
     {
         Assert.Equal(new[] { "id", "5" }, Site.Rows(Host.Render<FieldConsumer>(), "Consumer"));
+        Assert.Equal(new[] { "customer", "Baltic Trade" }, Site.Rows(Host.Render<NumberFieldConsumer>(), "Consumer"));
     }
 
     public class FieldProviderPage : Page
@@ -126,9 +139,34 @@ public class ConnectionTests
         Assert.Contains("<h2>region=South</h2>", Host.Render<FieldProviderPage>());
     }
 
+    // a list's row with a number column, as an IWebPartRow provider
+    public class NumberRowProvider : IWebPartRow
+    {
+        readonly DataView view = new DataTable { Columns = { { "id", typeof(int) } }, Rows = { { 4 } } }.DefaultView;
+
+        public PropertyDescriptorCollection Schema
+        {
+            get { return ((ITypedList)view).GetItemProperties(null); }
+        }
+
+        public void GetRowData(RowCallback callback)
+        {
+            callback(view[0]);
+        }
+    }
+
+    public class NumberRowConsumer : Page
+    {
+        protected override void OnInit(EventArgs e)
+        {
+            Part(this, "Consumer", "SELECT product FROM orders WHERE id = {1}").SetConnectionInterface(new NumberRowProvider());
+        }
+    }
+
     [Fact]
     public void RowConnectionGivesTheMastersValuesToTheDetailsQuery()
     {
+        Assert.Equal(new[] { "product", "Fish" }, Site.Rows(Host.Render<NumberRowConsumer>(), "Consumer"));
         Assert.Equal(new[] { "id|product|amount", "1|Cheese|45.00", "2|Chocolate|36.00" }, Site.Rows(Site.Get("connections.aspx"), "CustomerOrders"));
         string html = Site.Get("connections.aspx?city=R");
         Assert.Equal(new[] { "customer|city", "Baltic Trade|Riga" }, Site.Rows(html, "Customers"));

@@ -69,6 +69,18 @@ public class FilterTests
         Assert.Equal(new[] { "4", "5" }, Ids(Site.Get("filters.aspx"), "Presets"));
         string html = Site.PostBack("filters.aspx", Site.Get("filters.aspx"), "", "", "Presets$AESQPresetstbox0=b", "Presets$AESQPresetstbox1=", "Presets$AESVFilterButton= Search ");
         Assert.Equal(new[] { "3", "4" }, Ids(html, "Presets"));
+        // a value with an apostrophe is a text in the SQL, not a syntax error
+        html = Site.PostBack("filters.aspx", Site.Get("filters.aspx"), "", "", "Presets$AESQPresetstbox0=O'N", "Presets$AESQPresetstbox1=", "Presets$AESVFilterButton= Search ");
+        Assert.DoesNotContain("SQL Execute Error", Site.Part(html, "Presets"));
+    }
+
+    [Fact]
+    public void OneTextBoxSearchesSeveralColumns()
+    {
+        string html = Site.PostBack("filters.aspx", Site.Get("filters.aspx"), "", "", "Columns$AESQColumnstbox0=ch", "Columns$AESVFilterButton= Search ");
+        Assert.Equal(new[] { "1", "2" }, Ids(html, "Columns"));
+        html = Site.PostBack("filters.aspx", Site.Get("filters.aspx"), "", "", "Columns$AESQColumnstbox0=O'N", "Columns$AESVFilterButton= Search ");
+        Assert.DoesNotContain("Filter Expression Error", Site.Part(html, "Columns"));
     }
 
     [Fact]

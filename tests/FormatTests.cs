@@ -41,6 +41,10 @@ public class FormatTests
         Assert.Contains("showModalDialog({url:'/_layouts/BrideRel/Product.aspx?p=Cheese', title:'Edit'", html);
         Assert.Contains("/_layouts/15/BrideRel/AESendItem.aspx?List=Orders&ID=anna@alpine.example', title:'Send Item'", html);
         Assert.Contains("/_layouts/BrideRel/SQLBlob.aspx?blobid=http://alpine.example&key=Links&blobcolumn=website</td>", html);
+        // [popup:] opens a window of the given size
+        Assert.Contains("window.open('/_layouts/BrideRel/Product.aspx?id=1','aesqlwindow','toolbar=0,location=0,directories=0,status=0,menubar=0,scrollbars=0,width=400,height=300')\">Sheet</a>", html);
+        // the page's query string reaches the edit dialog's address encoded
+        Assert.Contains("ZALRERAEdit.aspx?key=Links&AESEId=1&note=O%27Neil', title:'Edit order'", Site.Part(Site.Get("formats.aspx?note=O'Neil"), "Links"));
     }
 
     [Fact]

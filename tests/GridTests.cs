@@ -22,6 +22,9 @@ public class GridTests
         string html = Site.Get("default.aspx");
         Assert.Equal("id|customer|product|owner", Site.Rows(html, "SqlOrders")[0]);
         Assert.Equal("Take #3|Riga|Amber|jdoe", Site.Rows(html, "SqlOrders")[3]);
+        // a page parameter with an apostrophe is a text in the lookup's SQL
+        html = Site.Get("default.aspx?columnformats=customer:select city from customers where customer={v} and city <> '{{city}}'&city=O'Neil");
+        Assert.Equal("3|Riga|Amber|jdoe", Site.Rows(html, "SqlOrders")[3]);
     }
 
     [Fact]
@@ -32,6 +35,8 @@ public class GridTests
         Assert.Equal(new[] { "id|who|login|userid|locale|page|customer", "4|jdoe|jdoe|7|1033|queries.aspx|Baltic…", "5|jdoe|jdoe|7|1033|queries.aspx|Coasta…" }, Site.Rows(html, "Placeholders"));
         // the query string wins over the property bag
         Assert.Equal(new[] { "1", "2" }, Site.Rows(Site.Get("queries.aspx?DefaultRegion=North"), "Placeholders").Skip(1).Select(r => r.Split('|')[0]));
+        // a page address with an apostrophe stays a text in the SQL
+        Assert.Equal("4|jdoe|jdoe|7|1033|queries.aspx?note=O'Neil|Baltic…", Site.Rows(Site.Get("queries.aspx?note=O'Neil"), "Placeholders")[1]);
     }
 
     [Fact]
@@ -39,6 +44,8 @@ public class GridTests
     {
         Assert.Empty(Site.Rows(Site.Get("queries.aspx"), "Required"));
         Assert.Equal(new[] { "id|product", "3|Amber", "4|Fish" }, Site.Rows(Site.Get("queries.aspx?customer=Baltic%20Trade"), "Required"));
+        // a value with an apostrophe is a text in the SQL, not a syntax error
+        Assert.DoesNotContain("SQL Execute Error", Site.Part(Site.Get("queries.aspx?customer=O'Neil"), "Required"));
     }
 
     [Fact]
@@ -49,6 +56,9 @@ public class GridTests
         Assert.Equal(new[] { "1", "3", "5" }, Site.Rows(html, "Global").Skip(1).Select(r => r.Split('|')[0]));
         Assert.Contains("Data Table from Cache", Site.Part(html, "Global"));
         Assert.DoesNotContain("Data Table from Cache", Site.Part(Site.Get("queries.aspx?AEtrace=1&cache=0"), "Global"));
+        // a query that failed is not cached: the next visit runs it again and shows the error again
+        Site.Get("queries.aspx?cache=5");
+        Assert.Contains("SQL Execute Error", Site.Part(Site.Get("queries.aspx?cache=5"), "BadSql"));
     }
 
     [Fact]
@@ -96,6 +106,10 @@ public class GridTests
         Assert.Equal("Baltic Trade|1|250.00|", Site.Rows(html, "Totals")[1]);
         Assert.Contains("Page$Next&#39;)\">&nbsp;>&nbsp;</a>", Site.Part(html, "Totals"));
         Assert.Contains("Nothing here", Site.Part(Site.Get("totals.aspx?options=filter=customer = 'Nobody'|emptytext=Nothing here"), "Totals"));
+        // the trace lists the options and the user agent as text
+        html = Site.Part(Site.Get("totals.aspx?AEtrace=1&useragent=mozilla <3&options=filter=quantity < 3"), "Totals");
+        Assert.Contains("<li>Option filter=quantity &lt; 3", html);
+        Assert.Contains("<li>UserAgent=mozilla &lt;3|", html);
     }
 
     [Fact]
@@ -109,6 +123,8 @@ public class GridTests
     {
         string html = Site.Get("queries.aspx?wp=1&query=" + Uri.EscapeDataString("SELECT id, product FROM orders WHERE id < 3 ORDER BY id") + "&connection=[DemoSql]");
         Assert.Equal(new[] { "id|product", "1|Cheese", "2|Chocolate" }, Site.Rows(html, "Required"));
+        // a part without a connection string gives its message in tile mode too
+        Assert.Contains("No Connection string specified!", Site.Part(Site.Get("queries.aspx?wp=1"), "NoConnection"));
     }
 
     [Fact]

@@ -13,6 +13,10 @@ public class PageTests
         string html = Site.Part(Site.Get("default.aspx"), "OdbcOrders");
         Assert.Contains("Orders seen by jdoe, first customer Alpine Foods", html);
         Assert.Contains("Listed on " + DateTime.Today.ToString("d", new CultureInfo("en-US")), html);
+        // a header or footer from the query string is text
+        html = Site.Part(Site.Get("default.aspx?header=Orders <5 days&footer=Amounts <100"), "OdbcOrders");
+        Assert.Contains("Orders &lt;5 days", html);
+        Assert.Contains("Amounts &lt;100", html);
     }
 
     [Fact]
@@ -24,6 +28,10 @@ public class PageTests
         Assert.Contains("/default.aspx?addNew=1' target='_self'>Add new record</a>", html);
         Assert.Matches("AESVtimer=setTimeout\\(\"AESVpageReload\\d+\\(\\);\",300000\\);", html);
         Assert.Contains("onclick=\"javascript:__doPostBack('__AESVrefreshOdbcOrders');\"", html);
+        // the page's address and the frame's name stay inside their script strings
+        html = Site.Part(Site.Get("default.aspx?note=O'Neil&ifr=O'Neil"), "OdbcOrders");
+        Assert.Contains("u = 'http://127.0.0.1:" + (Environment.GetEnvironmentVariable("BRIDEREL_PORT") ?? "8080") + "/default.aspx?note=O\\u0027Neil&ifr=O\\u0027Neil';", html);
+        Assert.Contains("getElementById('AEIF_O\\u0027Neil')", html);
     }
 
     [Fact]

@@ -15,7 +15,7 @@ using System.Xml.Serialization;
 
 namespace BrideRel
 {
-    public partial class ZALRERA : WebPart, ITransformableFilterValues, IWebPartRow
+    public partial class ZALRERA : System.Web.UI.WebControls.WebParts.WebPart, ITransformableFilterValues, IWebPartRow
     {
     [ConnectionConsumer("Filter Values", "ZALRERAFilterValuesProvider", AllowsMultipleConnections = true)]
     public void SetConsumerFilterConnection(IFilterValues filterProvider)

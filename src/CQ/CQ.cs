@@ -96,7 +96,7 @@ namespace BrideRel {
 								string xe = xforms[i].Substring(sep+1).Replace("¦", ";");
 								if(xe.Contains("{{")) {
 									foreach(string qsp in HttpContext.Current.Request.QueryString) {
-										xe = xe.Replace("{{"+qsp+"}}", HttpContext.Current.Request.QueryString[qsp].ToString());
+										xe = xe.Replace("{{"+qsp+"}}", xe.ToLower().StartsWith("select ") ? HttpContext.Current.Request.QueryString[qsp].ToString().Replace("'", "''") : HttpContext.Current.Request.QueryString[qsp].ToString());
 									}
 								}
 								XformExpress.Add(xe);
@@ -124,7 +124,7 @@ namespace BrideRel {
                                                 string field = "{" + (incCol + 1) + "}";
                                                 if (trace) traceLog += "<br>FilterValue " + field + "|" + SPEncode.HtmlEncode(prop.DisplayName) + "|";
                                                 if (myDRV.Row[incCol] != null && !(myDRV.Row[incCol] is DBNull)) {
-                                                    string val = (string)myDRV.Row[incCol];
+                                                    string val = myDRV.Row[incCol].ToString();
                                                     if (val == null) {
                                                         if (trace) traceLog += "&quot;(empty)&quot;/null";
                                                         val = "";
@@ -233,14 +233,14 @@ namespace BrideRel {
 					SQL.Query2 = SQL.Query2.Replace("{t ", "~tt");
 					String url = HttpContext.Current.Request.Url.AbsoluteUri;
 					if (trace) traceLog += "<li>Page URL=" + url;
-					SQL.Query2 = SQL.Query2.Replace("{url}", url);
+					SQL.Query2 = SQL.Query2.Replace("{url}", url.Replace("'", "''"));
 					if(SQL.Query2.Contains("{url")) {
 						string qurl = url;
 						int uc = qurl.IndexOf("://");
 						if(uc>0) qurl = qurl.Substring(uc+3);
 						string[] path = qurl.Split('/');
 						for(int i = 0; i < path.Length; i++) {
-							SQL.Query2 = SQL.Query2.Replace("{url" + i + "}", path[i]);
+							SQL.Query2 = SQL.Query2.Replace("{url" + i + "}", path[i].Replace("'", "''"));
 						}
 					}
 					if(!string.IsNullOrEmpty(searchFilter) && EnterpriseVersion) {
@@ -274,13 +274,13 @@ namespace BrideRel {
 								if(SQL.Query2.Contains("{f:" + field + "}")) {
 									sqlFilter[kf] = true;
 									if(!string.IsNullOrEmpty(value)) atLeast1sqlFilter = true;
-									SQL.Query2 = SQL.Query2.Replace("{f:" + field + "}", value);
+									SQL.Query2 = SQL.Query2.Replace("{f:" + field + "}", value.Replace("'", "''"));
 									if(compatibility != "2.0.18") hasFilterValues = true;
 								}
 								if(SQL.Query2.Contains("{fu:" + field + "}")) {
 									sqlFilter[kf] = true;
 									if(!string.IsNullOrEmpty(value)) atLeast1sqlFilter = true;
-									SQL.Query2 = SQL.Query2.Replace("{fu:" + field + "}", value.ToUpper());
+									SQL.Query2 = SQL.Query2.Replace("{fu:" + field + "}", value.ToUpper().Replace("'", "''"));
 									if(compatibility != "2.0.18") hasFilterValues = true;
 								}
 							}
@@ -307,7 +307,7 @@ namespace BrideRel {
 									stmp = stmp.Substring(1);
 									isRequired = true;
 								}
-								var stemp = HttpContext.Current.Request.QueryString[stmp];
+								var stemp = (HttpContext.Current.Request.QueryString[stmp] ?? "").Replace("'", "''");
 								if(string.IsNullOrEmpty(stemp)) {
 									if(web.AllProperties.ContainsKey(stmp)) {
 										stemp = web.AllProperties[stmp].ToString();
@@ -514,6 +514,9 @@ namespace BrideRel {
 											string[] callback = args.Split('|');
                                             string spName = "";
                                             try {
+                                                bool isUpdateFormat = false;
+                                                foreach (string xu in XformExpress) if (xu.ToLower().StartsWith("update=") && System.Text.RegularExpressions.Regex.IsMatch(args, "^" + System.Text.RegularExpressions.Regex.Escape(xu.Substring(7).Split('|')[0]).Replace("\\{v}", "[^,]*") + "(\\|.*)?$")) isUpdateFormat = true;
+                                                if (!isUpdateFormat) throw new Exception("the call is not one of the update= column formats");
                                                 if (args.Contains("{uid}")) args = args.Replace("{uid}", uid);
                                                 string[] parameters = args.Split(',');
                                                 SqlCommand cmd = new SqlCommand();
@@ -577,6 +580,7 @@ namespace BrideRel {
 											ifilt = "Name='" + id2.Replace("'", "''") + "'";
 										}
 										if(trace) traceLog += "<li>View=" + vid + ":" + ifilt;
+										if(!System.Text.RegularExpressions.Regex.IsMatch(vid, "^[\\w.]+$")) throw new Exception("View table is not a table name");
 										SqlCommand cmd2 = cX.SqlConn.CreateCommand();
 										cmd2.CommandText = "SELECT * FROM " + vid + " WHERE " + ifilt;
 										cX.SqlConn.Open();
@@ -652,8 +656,10 @@ namespace BrideRel {
 											if(trace) traceLog += "<br>View Query=" + SQL.Query2;
 										}
 										drvw.Close();
+										cX.SqlConn.Close();
 									} catch(Exception xw) {
 										LicenseText = string.Concat(LicenseText, "<br>View Lookup Error: ", xw.Message);
+										cX.SqlConn.Close();
 										if(trace) traceLog = string.Concat(traceLog, "<li>", xw.StackTrace);
 										return;
 									}
@@ -713,7 +719,7 @@ namespace BrideRel {
 						}
 					}
 					try {
-						if(cacheDuration > 0) {
+						if(cacheDuration > 0 && execOk) {
 							if(trace) traceLog = string.Concat(traceLog, "<li>Adding Query and Data Table to cache: ", qhash, ", ", dhash, "; Cache Duration=", cacheDuration, " minutes; rows=", dt.Rows.Count);
 							HttpContext.Current.Cache.Insert(qhash, nqry, null, DateTime.Now.AddMinutes(cacheDuration), TimeSpan.Zero);
 							HttpContext.Current.Cache.Insert(dhash, dt, null, DateTime.Now.AddMinutes(cacheDuration), TimeSpan.Zero);
@@ -732,7 +738,7 @@ namespace BrideRel {
 						if(trace) traceLog = string.Concat(traceLog, "<li>Insert Query and Data Table into Cache: ", xc.Message);
 					}
 				}
-				if(allowSorting && EnterpriseVersion) gridView.AllowSorting = true;
+				if(allowSorting && EnterpriseVersion && gridView != null) gridView.AllowSorting = true;
 				if(sortExp != "") {
 					if(execOk) {
 						if(trace) traceLog = string.Concat(traceLog, "<li>Sort Expression=", sortExp, sortDir);
@@ -905,7 +911,7 @@ namespace BrideRel {
 										string[] vals = field.Split(',');
 										for(int ivals = 0; ivals < vals.Length; ivals++) {
 											if(!string.IsNullOrEmpty(sInList)) sInList = sInList + " OR ";
-											sInList = string.Concat(sInList, vals[ivals], fopera.Replace("{f}", fvalue));
+											sInList = string.Concat(sInList, vals[ivals], fopera.Replace("{f}", fvalue.Replace("'", "''")));
 										}
 										if(rowFilter != "") rowFilter = rowFilter + " " + sOperat[ic] + " ";
 										rowFilter = string.Concat(rowFilter, "(", sInList, ")");
@@ -1217,7 +1223,7 @@ namespace BrideRel {
                         traceLog += "<li>DataBind Error: " + x1.StackTrace;
 					}
 				}
-				if(exportEnabled && gridView.Rows.Count == 0) {
+				if(exportEnabled && gridView != null && gridView.Rows.Count == 0) {
 					lbExport.Visible = false;
 				}
 			}

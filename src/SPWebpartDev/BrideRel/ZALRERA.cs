@@ -338,7 +338,7 @@ namespace BrideRel
                         break;
                 }
 
-				traceLog += "<li>Option " + HideSecrets(par + "=" + val);
+				traceLog += "<li>Option " + SPEncode.HtmlEncode(HideSecrets(par + "=" + val));
 			}
 
             if (trace) traceLog += "<li><b>CreateChildControls</b>";
@@ -402,7 +402,7 @@ namespace BrideRel
             if (!string.IsNullOrEmpty(ua2)) ua = ua2;
             chromeBrowser = ua.Contains("chrome/");
             IEBrowser = ua.ToLower().Contains("msie ");
-            if (trace) traceLog += "<li>UserAgent="+ua+"|Chrome="+chromeBrowser+"|IE="+IEBrowser;
+            if (trace) traceLog += "<li>UserAgent="+SPEncode.HtmlEncode(ua)+"|Chrome="+chromeBrowser+"|IE="+IEBrowser;
 
             if (!string.IsNullOrEmpty(wpClass)) CssClass = wpClass; else CssClass = "AESV";
 
@@ -463,7 +463,7 @@ namespace BrideRel
             int ip = libPath.LastIndexOf("\\");
             string pmTitle = this.Title;
 
-            if (isTile) pmTitle = HttpContext.Current.Request.QueryString["parameters"];
+            if (isTile) pmTitle = System.IO.Path.GetFileName(HttpContext.Current.Request.QueryString["parameters"]);
 
             String pmFile = libPath.Substring(0, ip) + "\\Features\\BrideRel\\" + pmTitle + ".txt";
             if (trace) traceLog += "<li>PropertyMapping=" + pmFile;
@@ -689,7 +689,7 @@ namespace BrideRel
             {
                 foreach (String qs in HttpContext.Current.Request.QueryString)
                 {
-                    if (qs != "AESEId") detailUrl += "&" + qs + "=" + HttpContext.Current.Request.QueryString[qs].ToString().Replace("\"", "%22");
+                    if (qs != "AESEId") detailUrl += "&" + HttpUtility.UrlEncode(qs) + "=" + HttpUtility.UrlEncode(HttpContext.Current.Request.QueryString[qs].ToString());
                 }
             }
             
@@ -698,7 +698,7 @@ namespace BrideRel
 
             if (isTile) popupSize = "width:400,";
 
-            referrerUrl = HttpContext.Current.Request.Url.PathAndQuery.Replace("&", "%26");
+            referrerUrl = HttpContext.Current.Request.Url.PathAndQuery.Replace("&", "%26").Replace("'", "%27");
             if (isSPFx)
                 detailPopup = "onclick=\"openItem('" + detailUrl + "&IsDlg=1&Source=" + referrerUrl + "');\" style='cursor:pointer'>";
             else

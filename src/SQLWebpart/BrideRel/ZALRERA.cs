@@ -28,7 +28,7 @@ namespace BrideRel
       {
 
         string header = _HeaderText;
-        if (System.Web.HttpContext.Current.Request.QueryString["header"] != null) header = System.Web.HttpContext.Current.Request.QueryString["header"];
+        if (System.Web.HttpContext.Current.Request.QueryString["header"] != null) header = SPEncode.HtmlEncode(System.Web.HttpContext.Current.Request.QueryString["header"]);
         if (!string.IsNullOrEmpty(header))
         {
           string s = header;
@@ -79,7 +79,7 @@ namespace BrideRel
 
             //QueryString handling
             foreach (string key in System.Web.HttpContext.Current.Request.QueryString)
-              s = s.Replace("{" + key + "}", System.Web.HttpContext.Current.Request.QueryString[key].ToString());
+              s = s.Replace("{" + key + "}", SPEncode.HtmlEncode(System.Web.HttpContext.Current.Request.QueryString[key].ToString()));
 
             int datepos = s.IndexOf("{today=", StringComparison.CurrentCultureIgnoreCase);
             if (datepos > 0)
@@ -116,7 +116,7 @@ namespace BrideRel
                 string extraQP = "";
                 if (trace) extraQP = "&AEtrace=1";
                 foreach (string key in System.Web.HttpContext.Current.Request.QueryString)
-                  extraQP += "&" + key + "=" + System.Web.HttpContext.Current.Request.QueryString[key].ToString();
+                  extraQP += "&" + HttpUtility.UrlEncode(key) + "=" + HttpUtility.UrlEncode(System.Web.HttpContext.Current.Request.QueryString[key].ToString());
 
                 anc += "addNew=1" + extraQP.Replace("'", "%27");
                 anc = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + anc + "', title:'" + newRecordTitle + "'," + popupSize + " dialogReturnValueCallback:SQLRefreshCallback})}tdql1();\" href=\"#\"";
@@ -172,7 +172,7 @@ namespace BrideRel
         };
 
         string footer = _FooterText;
-        if (System.Web.HttpContext.Current.Request.QueryString["footer"] != null) footer = System.Web.HttpContext.Current.Request.QueryString["footer"];
+        if (System.Web.HttpContext.Current.Request.QueryString["footer"] != null) footer = SPEncode.HtmlEncode(System.Web.HttpContext.Current.Request.QueryString["footer"]);
         if (!string.IsNullOrEmpty(footer))
         {
           footer = footer.Replace("{url}", System.Web.HttpContext.Current.Request.Url.AbsoluteUri);
@@ -181,7 +181,7 @@ namespace BrideRel
           footer = footer.Replace("{time}", string.Format("{0:T}", DateTime.Now));
           footer = footer.Replace("{footer}", viewFooter);
           foreach (string key in System.Web.HttpContext.Current.Request.QueryString)
-            footer = footer.Replace("{" + key + "}", System.Web.HttpContext.Current.Request.QueryString[key].ToString());
+            footer = footer.Replace("{" + key + "}", SPEncode.HtmlEncode(System.Web.HttpContext.Current.Request.QueryString[key].ToString()));
           if (!string.IsNullOrEmpty(searchFilter) && EnterpriseVersion)
           {
             for (int i = 0; i < sFilter.Length; i++)
@@ -282,7 +282,7 @@ namespace BrideRel
           };
           LicenseText += "<script type=\"text/javascript\">\n";
           this.LicenseText += "function AESVpageReload" + svID + "() {\n";
-          LicenseText += "  u = '" + url + "';";
+          LicenseText += "  u = '" + HttpUtility.JavaScriptStringEncode(url) + "';";
           if (trace) LicenseText += "  console.log(u);";
           LicenseText += "  window.location.href = u;";
           LicenseText += "}\n";
@@ -365,7 +365,7 @@ namespace BrideRel
             string extraQP = "";
             if (trace) extraQP = "&AEtrace=1";
             foreach (string key in System.Web.HttpContext.Current.Request.QueryString)
-              extraQP += "&" + key + "=" + System.Web.HttpContext.Current.Request.QueryString[key].ToString();
+              extraQP += "&" + HttpUtility.UrlEncode(key) + "=" + HttpUtility.UrlEncode(System.Web.HttpContext.Current.Request.QueryString[key].ToString());
             
             if (isSPFx) anc = "onclick=\"openItem('" + detailUrl + "&IsDlg=1&addNew=1&Source=" + referrerUrl + "');\" style='cursor:pointer'";
             else
@@ -402,7 +402,7 @@ namespace BrideRel
           if (jsTrace) LicenseText += "alert(returnValue);\n";
           LicenseText += "  if (returnValue != null) window.location.href = '" + redirectUrl + "';\n";
           LicenseText += "};\n";
-          string svIfr = System.Web.HttpContext.Current.Request.QueryString["ifr"];
+          string svIfr = HttpUtility.JavaScriptStringEncode(System.Web.HttpContext.Current.Request.QueryString["ifr"]);
           LicenseText += "function openItem(url) {\n";
           LicenseText += "  window.parent.document.getElementById('AEIF_" + svIfr + "').height=650;\n";
           LicenseText += "  location.href = url;\n";
@@ -482,7 +482,7 @@ namespace BrideRel
       };
       if (isSPFx) 
       {
-        string ifr = System.Web.HttpContext.Current.Request.QueryString["ifr"];
+        string ifr = HttpUtility.JavaScriptStringEncode(System.Web.HttpContext.Current.Request.QueryString["ifr"]);
         string s = "<script type=\"text/javascript\">\n";
         s += "window.onload=function() {window.parent.document.getElementById('AEIF_" + ifr + "').height=document.getElementById('" + this.ClientID + "').scrollHeight + 10};\n";
         s += "function SPFxLink(url) {\n";

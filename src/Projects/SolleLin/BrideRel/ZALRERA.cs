@@ -485,7 +485,7 @@ namespace BrideRel
                                 {
                                     btext = lkx.Substring(lixi+3);
                                     btext = btext.Replace("]", "");
-                                    lkx =lkx.Remove(lixi-1)+"]";
+                                    lkx =lkx.Remove(lixi)+"]";
                                 }							
                                 lkx = lkx.Replace("[popup:", "<a href='javascript:void(0)' onclick=\"window.open('");
                                 lkx = lkx.Replace(",w=", "','aesqlwindow','toolbar=0,location=0,directories=0,status=0,menubar=0,scrollbars=0,width=");

@@ -96,7 +96,8 @@ namespace BrideRel {
 								string xe = xforms[i].Substring(sep+1).Replace("¦", ";");
 								if(xe.Contains("{{")) {
 									foreach(string qsp in HttpContext.Current.Request.QueryString) {
-										xe = xe.Replace("{{"+qsp+"}}", xe.ToLower().StartsWith("select ") ? HttpContext.Current.Request.QueryString[qsp].ToString().Replace("'", "''") : HttpContext.Current.Request.QueryString[qsp].ToString());
+										string qv = HttpContext.Current.Request.QueryString[qsp].ToString();
+										xe = xe.Replace("{{"+qsp+"}}", xe.ToLower().StartsWith("select ") ? qv.Replace("'", "''") : qv);
 									}
 								}
 								XformExpress.Add(xe);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data.SqlClient;
@@ -161,6 +162,42 @@ namespace BrideRel
                 Grid.Controls[0].Controls.AddAt(0, objgridviewrow);
               }
             }
+        }
+
+        // HTTP runtime calls this event to allow paging in the GridView control.
+
+        protected void gv_PageIndexChanging(Object sender,
+
+            GridViewPageEventArgs e)
+        {
+            if (trace)
+            {
+                traceLog += "<li>PageIndexChanging";
+
+            }
+            gridView.PageIndex = e.NewPageIndex;
+            gridView.PageSize = pageSize;
+        }
+        public override EditorPartCollection CreateEditorParts()
+        {
+
+            ArrayList ParartArrayList = new ArrayList();
+
+            MyEditor ce = new MyEditor();
+            ce.ID = this.ID + "_editorPart";
+            ParartArrayList.Add(ce);
+
+            return new EditorPartCollection(ParartArrayList);
+
+        }
+        private void Export_Click(Object sender, System.EventArgs e)
+        {
+            if (trace)
+            {
+                traceLog += "<li>Export";
+            }
+            ExportClicked = true;
+
         }
 
     }

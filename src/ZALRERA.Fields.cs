@@ -208,7 +208,7 @@ namespace BrideRel
 
         private sealed class QueryHolder
         {
-            public String Query2;
+            public String Text;
         }
 
         private sealed class CommandOptions
@@ -216,33 +216,33 @@ namespace BrideRel
             public int timeout;
         }
 
-        private sealed class ConnectionState
+        private sealed class ConnectionHolder
         {
             public OleDbConnection Connection;
         }
 
         private sealed class OleDbLoader
         {
-            public ConnectionState Conn;
-            public CommandOptions Timing;
-            public QueryHolder Query3;
+            public ConnectionHolder Connection;
+            public CommandOptions Timeout;
+            public QueryHolder Query;
             public OleDbCommand cmd;
             public ZALRERA Owner;
 
             public void LoadDataTable()
             {
-                Conn.Connection.Open();
+                Connection.Connection.Open();
                 OleDbDataReader reader = cmd.ExecuteReader();
                 Owner.dt.Load(reader);
-                Conn.Connection.Close();
+                Connection.Connection.Close();
             }
         }
 
         private sealed class OleDbFiller
         {
-            public ConnectionState Connection;
+            public ConnectionHolder Connection;
             public CommandOptions Timeout;
-            public QueryHolder Query4;
+            public QueryHolder Query;
             public OleDbCommand cmd;
             public ZALRERA Owner;
 
@@ -257,7 +257,7 @@ namespace BrideRel
         private sealed class SqlLoader
         {
             public CommandOptions Timeout;
-            public QueryHolder Query5;
+            public QueryHolder Query;
             public SqlConnection SqlConn;
             public ZALRERA Owner;
 
@@ -267,7 +267,7 @@ namespace BrideRel
                 {
                     Owner.traceLog += "<li>Executed elevated";
                 }
-                SqlDataAdapter adapter = new SqlDataAdapter(Query5.Query2, SqlConn);
+                SqlDataAdapter adapter = new SqlDataAdapter(Query.Text, SqlConn);
                 if (Timeout.timeout > 0)
                 {
                     adapter.SelectCommand.CommandTimeout = Timeout.timeout;

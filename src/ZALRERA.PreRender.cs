@@ -45,19 +45,19 @@ namespace BrideRel {
                     if (isWebPartManager) SetPersonalizationDirty();
                 }
 				QueryHolder SQL = new QueryHolder();
-				SQL.Query2 = sqlQuery.Replace("¬", " ");
+				SQL.Text = sqlQuery.Replace("¬", " ");
 
                 // Detect Global Query from Web.config
-                if (SQL.Query2.StartsWith("[") && SQL.Query2.EndsWith("]")) {
-                    SQL.Query2 = SQL.Query2.Substring(1, SQL.Query2.Length - 2);
-                    if (trace) traceLog += "<li>Global Query=" + SQL.Query2;
-                    SQL.Query2 = ConfigurationSettings.AppSettings["GALDAZO_Query_" + SQL.Query2];
-                    if (trace) traceLog += ":" + SQL.Query2;
+                if (SQL.Text.StartsWith("[") && SQL.Text.EndsWith("]")) {
+                    SQL.Text = SQL.Text.Substring(1, SQL.Text.Length - 2);
+                    if (trace) traceLog += "<li>Global Query=" + SQL.Text;
+                    SQL.Text = ConfigurationSettings.AppSettings["GALDAZO_Query_" + SQL.Text];
+                    if (trace) traceLog += ":" + SQL.Text;
                 }
 
 				//detect exec options
-				bool execGetRow = SQL.Query2.StartsWith("!");
-				if (execGetRow) SQL.Query2 = SQL.Query2.Substring(1);
+				bool execGetRow = SQL.Text.StartsWith("!");
+				if (execGetRow) SQL.Text = SQL.Text.Substring(1);
 
 				bool execOk = true;
 				bool hasFilterValues = false;
@@ -109,7 +109,7 @@ namespace BrideRel {
 				}
 
 				try {
-					if(myField != null && Licensed==4) SQL.Query2 = SQL.Query2.Replace("{1}", myField);
+					if(myField != null && Licensed==4) SQL.Text = SQL.Text.Replace("{1}", myField);
 					else if(myField != null && Licensed<4) LicenseText += "<br>Web Part Connections only supported in Enterprise Version<br>";
                     if ((filterProviders.Count > 0 || myRowProvider != null)) {
                         if (Licensed == 4) {
@@ -135,8 +135,8 @@ namespace BrideRel {
                                                     } else {
                                                         if (trace) traceLog += "<span style='color:deeppink'>" + val + "</span>";
                                                     }
-                                                    SQL.Query2 = SQL.Query2.Replace(field, val.Replace("'", "''"));
-                                                    SQL.Query2 = SQL.Query2.Replace("{" + prop.DisplayName + "}", val.Replace("'", "''"));
+                                                    SQL.Text = SQL.Text.Replace(field, val.Replace("'", "''"));
+                                                    SQL.Text = SQL.Text.Replace("{" + prop.DisplayName + "}", val.Replace("'", "''"));
                                                 } else {
                                                     if (trace) traceLog += "null";
                                                 }
@@ -159,9 +159,9 @@ namespace BrideRel {
                                         if (name != null && values != null) {
                                             if (trace) traceLog += "<li>Filter value from Web Part Filter Connection: " + SPEncode.HtmlEncode(name) + ":";
                                             string fname = name.Replace(FilterNamePrefix, "");
-                                            int fpos = SQL.Query2.IndexOf(fname);
+                                            int fpos = SQL.Text.IndexOf(fname);
                                             string fapos = "";
-                                            if (fpos > 0 && SQL.Query2.Substring(fpos - 1, 1) == "'") fapos = "'";
+                                            if (fpos > 0 && SQL.Text.Substring(fpos - 1, 1) == "'") fapos = "'";
                                             bool multipleFilter = false;
                                             string val = "";
                                             string mvals = "";
@@ -181,10 +181,10 @@ namespace BrideRel {
                                             }
                                             if (multipleFilter) {
                                                 if (trace) traceLog += "<li>Multiple Values Filter: " + fapos + mvals + fapos;
-                                                SQL.Query2 = SQL.Query2.Replace(fname, mvals);
+                                                SQL.Text = SQL.Text.Replace(fname, mvals);
                                                 if (trace) traceLog += "<li>Apostrophe=" + fapos;
                                             } else {
-                                                SQL.Query2 = SQL.Query2.Replace(fname, val.Replace("'", "''"));
+                                                SQL.Text = SQL.Text.Replace(fname, val.Replace("'", "''"));
                                             }
                                             hasFilterValues = true;
                                         }
@@ -198,50 +198,50 @@ namespace BrideRel {
                         }
                     }
 
-                    for (int fn = 1; fn <= FilterNumber; fn++) SQL.Query2 = SQL.Query2.Replace("{" + fn + "}", "");
+                    for (int fn = 1; fn <= FilterNumber; fn++) SQL.Text = SQL.Text.Replace("{" + fn + "}", "");
 
-					if(SQL.Query2.Contains("{uid}") && !string.IsNullOrEmpty(uid)) SQL.Query2 = SQL.Query2.Replace("{uid}", uid);
-					if(SQL.Query2.Contains("{uid@}") && !string.IsNullOrEmpty(uname)) SQL.Query2 = SQL.Query2.Replace("{uid@}", uname);
-					if(SQL.Query2.Contains("{userid}")) {
+					if(SQL.Text.Contains("{uid}") && !string.IsNullOrEmpty(uid)) SQL.Text = SQL.Text.Replace("{uid}", uid);
+					if(SQL.Text.Contains("{uid@}") && !string.IsNullOrEmpty(uname)) SQL.Text = SQL.Text.Replace("{uid@}", uname);
+					if(SQL.Text.Contains("{userid}")) {
                         SPUser cuser = SPContext.Current.Web.CurrentUser;
-						SQL.Query2 = SQL.Query2.Replace("{userid}", cuser.ID.ToString());
+						SQL.Text = SQL.Text.Replace("{userid}", cuser.ID.ToString());
 					}
-					if(SQL.Query2.Contains("{locale}")) {
+					if(SQL.Text.Contains("{locale}")) {
 						int lcid = CultureInfo.CurrentUICulture.LCID;
 						if(trace) {
 							traceLog += "<li>Current Locale=" + lcid + "|" + CultureInfo.CurrentUICulture.Name;
 							traceLog += "<li>Default Locale=" + (int)SPContext.Current.Web.Language;
 						}
-						SQL.Query2 = SQL.Query2.Replace("{locale}", lcid.ToString());
+						SQL.Text = SQL.Text.Replace("{locale}", lcid.ToString());
 					}
 					int incMore = -1;
 					do {
-						incMore = SQL.Query2.IndexOf("{more=");
+						incMore = SQL.Text.IndexOf("{more=");
 						if(incMore >= 0) {
-							int incMore2 = SQL.Query2.IndexOf("}", incMore + 1);
+							int incMore2 = SQL.Text.IndexOf("}", incMore + 1);
 							char[] delimiters = new char[] { ',', ' ' };
-							int posDel = SQL.Query2.IndexOfAny(delimiters, incMore2 + 1);
-							ColFormatMoreValue.Add(SQL.Query2.Substring(incMore + 6, incMore2 - incMore - 6));
-							ColFormatMoreNames.Add(SQL.Query2.Substring(incMore2 + 1, posDel - incMore2 - 1));
-							SQL.Query2 = SQL.Query2.Remove(incMore, incMore2 - incMore + 1);
+							int posDel = SQL.Text.IndexOfAny(delimiters, incMore2 + 1);
+							ColFormatMoreValue.Add(SQL.Text.Substring(incMore + 6, incMore2 - incMore - 6));
+							ColFormatMoreNames.Add(SQL.Text.Substring(incMore2 + 1, posDel - incMore2 - 1));
+							SQL.Text = SQL.Text.Remove(incMore, incMore2 - incMore + 1);
 						}
 					} while(incMore >= 0);
 
 					int incPosSql = -1;
-					SQL.Query2 = SQL.Query2.Replace("{fn", "~fn");
-					SQL.Query2 = SQL.Query2.Replace("{ts", "~ts");
-					SQL.Query2 = SQL.Query2.Replace("{d ", "~dd");
-					SQL.Query2 = SQL.Query2.Replace("{t ", "~tt");
+					SQL.Text = SQL.Text.Replace("{fn", "~fn");
+					SQL.Text = SQL.Text.Replace("{ts", "~ts");
+					SQL.Text = SQL.Text.Replace("{d ", "~dd");
+					SQL.Text = SQL.Text.Replace("{t ", "~tt");
 					String url = HttpContext.Current.Request.Url.AbsoluteUri;
 					if (trace) traceLog += "<li>Page URL=" + url;
-					SQL.Query2 = SQL.Query2.Replace("{url}", url.Replace("'", "''"));
-					if(SQL.Query2.Contains("{url")) {
+					SQL.Text = SQL.Text.Replace("{url}", url.Replace("'", "''"));
+					if(SQL.Text.Contains("{url")) {
 						string qurl = url;
 						int uc = qurl.IndexOf("://");
 						if(uc>0) qurl = qurl.Substring(uc+3);
 						string[] path = qurl.Split('/');
 						for(int i = 0; i < path.Length; i++) {
-							SQL.Query2 = SQL.Query2.Replace("{url" + i + "}", path[i].Replace("'", "''"));
+							SQL.Text = SQL.Text.Replace("{url" + i + "}", path[i].Replace("'", "''"));
 						}
 					}
 					if(!string.IsNullOrEmpty(searchFilter) && EnterpriseVersion) {
@@ -272,16 +272,16 @@ namespace BrideRel {
 									value = tbox[kf].Text;
 								}
 								if(trace) traceLog += "<li>Filter Value " + kf + "=" + value + ", Placeholder={f:" + field + "}";
-								if(SQL.Query2.Contains("{f:" + field + "}")) {
+								if(SQL.Text.Contains("{f:" + field + "}")) {
 									sqlFilter[kf] = true;
 									if(!string.IsNullOrEmpty(value)) atLeast1sqlFilter = true;
-									SQL.Query2 = SQL.Query2.Replace("{f:" + field + "}", value.Replace("'", "''"));
+									SQL.Text = SQL.Text.Replace("{f:" + field + "}", value.Replace("'", "''"));
 									if(compatibility != "2.0.18") hasFilterValues = true;
 								}
-								if(SQL.Query2.Contains("{fu:" + field + "}")) {
+								if(SQL.Text.Contains("{fu:" + field + "}")) {
 									sqlFilter[kf] = true;
 									if(!string.IsNullOrEmpty(value)) atLeast1sqlFilter = true;
-									SQL.Query2 = SQL.Query2.Replace("{fu:" + field + "}", value.ToUpper().Replace("'", "''"));
+									SQL.Text = SQL.Text.Replace("{fu:" + field + "}", value.ToUpper().Replace("'", "''"));
 									if(compatibility != "2.0.18") hasFilterValues = true;
 								}
 							}
@@ -291,17 +291,17 @@ namespace BrideRel {
 							execOk = false;
 						}
 					}
-					if(trace) traceLog += "<li>SQL(1)=" + SQL.Query2;
+					if(trace) traceLog += "<li>SQL(1)=" + SQL.Text;
 					if(!execGetRow) {
 						SPWeb web = SPContext.Current.Web;
 						do {
 							if(trace) traceLog += "<li>checking URL parameters..";
-							incPosSql = SQL.Query2.IndexOf("{");
+							incPosSql = SQL.Text.IndexOf("{");
 							if(incPosSql >= 0) {
 								if(trace) traceLog += "<li>found ";
-								int incPosSql2 = SQL.Query2.IndexOf("}", incPosSql + 1);
+								int incPosSql2 = SQL.Text.IndexOf("}", incPosSql + 1);
 								if(incPosSql2 <= 0) break;
-								var stmp = SQL.Query2.Substring(incPosSql + 1, incPosSql2 - incPosSql - 1);
+								var stmp = SQL.Text.Substring(incPosSql + 1, incPosSql2 - incPosSql - 1);
 								if(trace) traceLog += stmp;
 								var isRequired = false;
 								if(stmp.StartsWith("!")) {
@@ -318,22 +318,22 @@ namespace BrideRel {
 								if(isRequired && string.IsNullOrEmpty(stemp)) {
 									return;
 								} else {
-									SQL.Query2 = SQL.Query2.Substring(0, incPosSql) + stemp + SQL.Query2.Substring(incPosSql2 + 1);
-									if(trace) traceLog = string.Concat(traceLog, "<li>Query String:", stmp, "/", stemp, "/", SQL.Query2);
+									SQL.Text = SQL.Text.Substring(0, incPosSql) + stemp + SQL.Text.Substring(incPosSql2 + 1);
+									if(trace) traceLog = string.Concat(traceLog, "<li>Query String:", stmp, "/", stemp, "/", SQL.Text);
 								}
 							}
 						} while(incPosSql >= 0);
 					}
-					SQL.Query2 = SQL.Query2.Replace("~fn", "{fn");
-					SQL.Query2 = SQL.Query2.Replace("~ts", "{ts");
-					SQL.Query2 = SQL.Query2.Replace("~dd", "{d ");
-					SQL.Query2 = SQL.Query2.Replace("~tt", "{t ");
-					if(SQL.Query2.StartsWith("/*")) {
-						int inc3 = SQL.Query2.IndexOf("*/");
-						if(inc3 > 0) SQL.Query2 = SQL.Query2.Substring(inc3 + 2);
+					SQL.Text = SQL.Text.Replace("~fn", "{fn");
+					SQL.Text = SQL.Text.Replace("~ts", "{ts");
+					SQL.Text = SQL.Text.Replace("~dd", "{d ");
+					SQL.Text = SQL.Text.Replace("~tt", "{t ");
+					if(SQL.Text.StartsWith("/*")) {
+						int inc3 = SQL.Text.IndexOf("*/");
+						if(inc3 > 0) SQL.Text = SQL.Text.Substring(inc3 + 2);
 					}
-					SQL.Query2 = SQL.Query2.Trim();
-					if(trace) traceLog += "<li>SQL(2)=" + SQL.Query2;
+					SQL.Text = SQL.Text.Trim();
+					if(trace) traceLog += "<li>SQL(2)=" + SQL.Text;
 				} catch(Exception x1) { LicenseText += "<br>SQL Query Error: " + x1.Message; }
 				int cacheDuration = _CacheDuration;
 				if (HttpContext.Current.Request.QueryString["cache"] != null) {
@@ -341,7 +341,7 @@ namespace BrideRel {
 				}
 				if(trace) traceLog += "<li>Cache Duration=" + cacheDuration;
 				bool cacheOk = false;
-                string nqry = connectionString + SQL.Query2;
+                string nqry = connectionString + SQL.Text;
                 int hash1 = nqry.GetHashCode();
                 string qhash = "GALDAZO_Query_" + hash1;
 				string dhash = "GALDAZO_DataTable_" + hash1;
@@ -392,7 +392,7 @@ namespace BrideRel {
 							if(trace) traceLog = string.Concat(traceLog, "<li>Pass=", string.IsNullOrEmpty(innerPassword) ? "" : "***");
 							if(csLower.StartsWith("provider=") || csLower.EndsWith(".xls") || csLower.EndsWith(".mdb")) { //OLE DB / Jet
 								if(Licensed == 4 && EnterpriseVersion) {
-									ConnectionState odb = new ConnectionState();
+									ConnectionHolder odb = new ConnectionHolder();
 									if(!csLower.StartsWith("provider=")) {
 										ScratchText = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + ScratchText;
 										if(csLower.EndsWith(".xls")) ScratchText = ScratchText + ";Extended Properties=\"Excel 8.0\"";
@@ -400,14 +400,14 @@ namespace BrideRel {
 									}
 									odb.Connection = new OleDbConnection(ScratchText);
 									dt = new DataTable();
-									if(SQL.Query2.ToLower().StartsWith("select ") || SQL.Query2.ToLower().StartsWith("with ") || execGetRow) {
+									if(SQL.Text.ToLower().StartsWith("select ") || SQL.Text.ToLower().StartsWith("with ") || execGetRow) {
 										SPSecurity.CodeToRunElevated cre = null;
 										OleDbLoader cX = new OleDbLoader();
-										cX.Conn = odb;
-										cX.Timing = cc;
-										cX.Query3 = SQL;
+										cX.Connection = odb;
+										cX.Timeout = cc;
+										cX.Query = SQL;
 										cX.Owner = this;
-										cX.cmd = new OleDbCommand(SQL.Query2, odb.Connection);
+										cX.cmd = new OleDbCommand(SQL.Text, odb.Connection);
 										if(cc.timeout > 0) cX.cmd.CommandTimeout = cc.timeout;
 										if (trace) traceLog += "<li>CommandTimeout=" + cX.cmd.CommandTimeout;
 										if(elevated) {
@@ -424,16 +424,16 @@ namespace BrideRel {
 										OleDbFiller cX = new OleDbFiller();
 										cX.Connection = odb;
 										cX.Timeout = cc;
-										cX.Query4 = SQL;
+										cX.Query = SQL;
 										cX.Owner = this;
 										cX.cmd = new OleDbCommand();
 										cX.cmd.Connection = odb.Connection;
 										cX.cmd.CommandType = CommandType.StoredProcedure;
 										if(cc.timeout > 0) cX.cmd.CommandTimeout = cc.timeout;
 										if (trace) traceLog += "<li>CommandTimeout=" + cX.cmd.CommandTimeout;
-										int inc = SQL.Query2.IndexOf(";");
+										int inc = SQL.Text.IndexOf(";");
 										if(inc > 0) {
-											string[] sparam = SQL.Query2.Substring(inc + 1).Split(';');
+											string[] sparam = SQL.Text.Substring(inc + 1).Split(';');
 											for(int i = 0; i < sparam.Length; i++) {
 												int isep = sparam[i].IndexOf("=");
 												if(isep > 0) {
@@ -442,9 +442,9 @@ namespace BrideRel {
 													cX.cmd.Parameters.Add(new OleDbParameter(key, val));
 												}
 											}
-											SQL.Query2 = SQL.Query2.Substring(0, inc).Trim();
+											SQL.Text = SQL.Text.Substring(0, inc).Trim();
 										}
-										cX.cmd.CommandText = SQL.Query2;
+										cX.cmd.CommandText = SQL.Text;
 										if(elevated) {
 											if(cre == null) cre = new SPSecurity.CodeToRunElevated(cX.FillDataTable);
 											SPSecurity.RunWithElevatedPrivileges(cre);
@@ -461,10 +461,10 @@ namespace BrideRel {
 							} else if(csLower.StartsWith("dsn=") || csLower.StartsWith("driver=")) { //ODBC
 								OdbcConnection odb = new OdbcConnection(ScratchText);
 								dt = new DataTable();
-								if(SQL.Query2.ToLower().StartsWith("select ") || SQL.Query2.ToLower().StartsWith("with ") || execGetRow) {
+								if(SQL.Text.ToLower().StartsWith("select ") || SQL.Text.ToLower().StartsWith("with ") || execGetRow) {
 									OdbcCommand cmd = odb.CreateCommand();
 									odb.Open();
-									cmd.CommandText = SQL.Query2;
+									cmd.CommandText = SQL.Text;
 									if(cc.timeout > 0) cmd.CommandTimeout = cc.timeout;
 									if (trace) traceLog += "<li>CommandTimeout=" + cmd.CommandTimeout;
 									OdbcDataReader rdr = cmd.ExecuteReader();
@@ -478,9 +478,9 @@ namespace BrideRel {
 									cmd.CommandType = CommandType.StoredProcedure;
 									if(cc.timeout > 0) cmd.CommandTimeout = cc.timeout;
 									if (trace) traceLog += "<li>CommandTimeout=" + cmd.CommandTimeout;
-									int inc = SQL.Query2.IndexOf(";");
+									int inc = SQL.Text.IndexOf(";");
 									if(inc > 0) {
-										string[] sparam = SQL.Query2.Substring(inc + 1).Split(';');
+										string[] sparam = SQL.Text.Substring(inc + 1).Split(';');
 										for(int i = 0; i < sparam.Length; i++) {
 											int isep = sparam[i].IndexOf("=");
 											if(isep > 0) {
@@ -489,9 +489,9 @@ namespace BrideRel {
 												cmd.Parameters.Add(new OdbcParameter(key, val));
 											}
 										}
-										SQL.Query2 = SQL.Query2.Substring(0, inc).Trim();
+										SQL.Text = SQL.Text.Substring(0, inc).Trim();
 									}
-									cmd.CommandText = "{" + SQL.Query2 + "}";
+									cmd.CommandText = "{" + SQL.Text + "}";
 									OdbcDataAdapter adapter = new OdbcDataAdapter();
 									adapter.SelectCommand = cmd;
 									adapter.Fill(dt);
@@ -500,7 +500,7 @@ namespace BrideRel {
 								SPSecurity.CodeToRunElevated cre = null;
 								SqlLoader cX = new SqlLoader();
                                 cX.Timeout = cc;
-								cX.Query5 = SQL;
+								cX.Query = SQL;
 								cX.Owner = this;
 								if(trace) traceLog += "<li>Executing SQL query..";
 								if(csLower.Contains("uid=") && !csLower.Contains(";pwd=")) ScratchText = ScratchText + ";PWD=" + innerPassword;
@@ -588,12 +588,12 @@ namespace BrideRel {
 										SqlDataReader drvw = cmd2.ExecuteReader(CommandBehavior.SingleRow);
 										while(drvw.Read()) {
 											if(trace) traceLog += "<br>ViewName=" + drvw["Name"];
-											SQL.Query2 = drvw["Query"].ToString();
+											SQL.Text = drvw["Query"].ToString();
 											string vdb = "ZalreRaEditArgs_" + this.ID;
 											if(_DBTable == "[table]") {
-												int it1 = SQL.Query2.IndexOf(" FROM ");
+												int it1 = SQL.Text.IndexOf(" FROM ");
 												if(it1 > 0) {
-													string vv3 = SQL.Query2.Substring(it1 + 6);
+													string vv3 = SQL.Text.Substring(it1 + 6);
 													it1 = vv3.IndexOf(" ");
 													if(it1 > 0) vv3 = vv3.Substring(0, it1);
 													if(trace) traceLog += "<li>DBTable=" + vv3;
@@ -622,7 +622,7 @@ namespace BrideRel {
 											}
 											string isort = drvw["Sort"].ToString();
 											if(!string.IsNullOrEmpty(isort)) {
-												SQL.Query2 = SQL.Query2 + " ORDER BY " + isort;
+												SQL.Text = SQL.Text + " ORDER BY " + isort;
 											}
 											viewDescription = drvw["Description"].ToString();
 											if(vid == "Reports") {
@@ -654,7 +654,7 @@ namespace BrideRel {
 												if(trace) traceLog += "|" + addNewItemTemplate;
 												viewFooter = drvw["Footer"].ToString();
 											}
-											if(trace) traceLog += "<br>View Query=" + SQL.Query2;
+											if(trace) traceLog += "<br>View Query=" + SQL.Text;
 										}
 										drvw.Close();
 										cX.SqlConn.Close();
@@ -666,12 +666,12 @@ namespace BrideRel {
 									}
 								}
 								dt = new DataTable();
-								if(SQL.Query2.ToLower().StartsWith("select ") || SQL.Query2.ToLower().StartsWith("with ") || execGetRow) {
+								if(SQL.Text.ToLower().StartsWith("select ") || SQL.Text.ToLower().StartsWith("with ") || execGetRow) {
 									if(elevated) {
 										if(cre == null) cre = new SPSecurity.CodeToRunElevated(cX.FillWithTimeout);
 										SPSecurity.RunWithElevatedPrivileges(cre);
 									} else {
-										SqlDataAdapter adapter = new SqlDataAdapter(SQL.Query2, cX.SqlConn);
+										SqlDataAdapter adapter = new SqlDataAdapter(SQL.Text, cX.SqlConn);
 										if(cc.timeout > 0) adapter.SelectCommand.CommandTimeout = cc.timeout;
 										if(trace) traceLog += "<li>CommandTimeout=" + adapter.SelectCommand.CommandTimeout;
 										adapter.Fill(dt);
@@ -682,9 +682,9 @@ namespace BrideRel {
 									cmd.CommandType = CommandType.StoredProcedure;
 									if(cc.timeout > 0) cmd.CommandTimeout = cc.timeout;
 									if(trace) traceLog += "<li>CommandTimeout=" + cmd.CommandTimeout;
-									int inc = SQL.Query2.IndexOf(";");
+									int inc = SQL.Text.IndexOf(";");
 									if(inc > 0) {
-										string[] sparam = SQL.Query2.Substring(inc + 1).Split(';');
+										string[] sparam = SQL.Text.Substring(inc + 1).Split(';');
 										for(int i = 0; i < sparam.Length; i++) {
 											int isep = sparam[i].IndexOf("=");
 											if(isep > 0) {
@@ -701,9 +701,9 @@ namespace BrideRel {
 												}
 											}
 										}
-										SQL.Query2 = SQL.Query2.Substring(0, inc).Trim();
+										SQL.Text = SQL.Text.Substring(0, inc).Trim();
 									}
-									cmd.CommandText = SQL.Query2;
+									cmd.CommandText = SQL.Text;
 									SqlDataAdapter adapter = new SqlDataAdapter();
 									adapter.SelectCommand = cmd;
 									adapter.Fill(dt);

@@ -109,7 +109,7 @@ namespace BrideRel
         String newRecordTitle = "New Record";
         bool headersLeftAlign = true;
                     
-        String ScratchText = "";
+        String resolvedConnectionString = "";
         String viewExtra = "";
 
         String addNewItemTemplate = "";

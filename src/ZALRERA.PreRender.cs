@@ -366,14 +366,14 @@ namespace BrideRel {
 					string csLower = "";
 					try {
 						cc.timeout = 0;
-						ScratchText = connectionString;
-						csLower = ScratchText.ToLower();
+						resolvedConnectionString = connectionString;
+						csLower = resolvedConnectionString.ToLower();
 						if(!string.IsNullOrEmpty(commandTimeout)) cc.timeout = int.Parse(commandTimeout);
 
-						if(ScratchText.Contains("{uid}") && !string.IsNullOrEmpty(uid)) ScratchText = ScratchText.Replace("{uid}", uid);
-						if(ScratchText.Contains("{uid@}") && !string.IsNullOrEmpty(uname)) ScratchText = ScratchText.Replace("{uid@}", uname);
-						if(ScratchText.Contains("{pwd}")) ScratchText = ScratchText.Replace("{pwd}", innerPassword);
-						if(trace) traceLog = string.Concat(traceLog, "<li>Conn=", string.IsNullOrEmpty(innerPassword) ? ScratchText : ScratchText.Replace(innerPassword, "***"));
+						if(resolvedConnectionString.Contains("{uid}") && !string.IsNullOrEmpty(uid)) resolvedConnectionString = resolvedConnectionString.Replace("{uid}", uid);
+						if(resolvedConnectionString.Contains("{uid@}") && !string.IsNullOrEmpty(uname)) resolvedConnectionString = resolvedConnectionString.Replace("{uid@}", uname);
+						if(resolvedConnectionString.Contains("{pwd}")) resolvedConnectionString = resolvedConnectionString.Replace("{pwd}", innerPassword);
+						if(trace) traceLog = string.Concat(traceLog, "<li>Conn=", string.IsNullOrEmpty(innerPassword) ? resolvedConnectionString : resolvedConnectionString.Replace(innerPassword, "***"));
 					} catch(Exception x1) {
 						if(!string.IsNullOrEmpty(customErrorMessage)) {
 							LicenseText += customErrorMessage;
@@ -394,11 +394,11 @@ namespace BrideRel {
 								if(Licensed == 4 && EnterpriseVersion) {
 									ConnectionHolder odb = new ConnectionHolder();
 									if(!csLower.StartsWith("provider=")) {
-										ScratchText = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + ScratchText;
-										if(csLower.EndsWith(".xls")) ScratchText = ScratchText + ";Extended Properties=\"Excel 8.0\"";
-										if(csLower.EndsWith(".csv")) ScratchText = ScratchText + ";Extended Properties='text;FMT=Delimited'";
+										resolvedConnectionString = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" + resolvedConnectionString;
+										if(csLower.EndsWith(".xls")) resolvedConnectionString = resolvedConnectionString + ";Extended Properties=\"Excel 8.0\"";
+										if(csLower.EndsWith(".csv")) resolvedConnectionString = resolvedConnectionString + ";Extended Properties='text;FMT=Delimited'";
 									}
-									odb.Connection = new OleDbConnection(ScratchText);
+									odb.Connection = new OleDbConnection(resolvedConnectionString);
 									dt = new DataTable();
 									if(SQL.Text.ToLower().StartsWith("select ") || SQL.Text.ToLower().StartsWith("with ") || execGetRow) {
 										SPSecurity.CodeToRunElevated cre = null;
@@ -459,7 +459,7 @@ namespace BrideRel {
 									execOk = false;
 								}
 							} else if(csLower.StartsWith("dsn=") || csLower.StartsWith("driver=")) { //ODBC
-								OdbcConnection odb = new OdbcConnection(ScratchText);
+								OdbcConnection odb = new OdbcConnection(resolvedConnectionString);
 								dt = new DataTable();
 								if(SQL.Text.ToLower().StartsWith("select ") || SQL.Text.ToLower().StartsWith("with ") || execGetRow) {
 									OdbcCommand cmd = odb.CreateCommand();
@@ -503,8 +503,8 @@ namespace BrideRel {
 								cX.Query = SQL;
 								cX.Owner = this;
 								if(trace) traceLog += "<li>Executing SQL query..";
-								if(csLower.Contains("uid=") && !csLower.Contains(";pwd=")) ScratchText = ScratchText + ";PWD=" + innerPassword;
-								cX.SqlConn = new SqlConnection(ScratchText);
+								if(csLower.Contains("uid=") && !csLower.Contains(";pwd=")) resolvedConnectionString = resolvedConnectionString + ";PWD=" + innerPassword;
+								cX.SqlConn = new SqlConnection(resolvedConnectionString);
 								if(Page.IsPostBack) {
 									string eventTarget = HttpContext.Current.Request["__EVENTTARGET"];
 									if(trace) traceLog += "<li>EventTar=" + eventTarget;
@@ -790,7 +790,7 @@ namespace BrideRel {
 													}
 												}
 												if (trace) traceLog += "<br>SQL Combo=" + lq;
-												SqlConnection cnn = new SqlConnection(ScratchText);
+												SqlConnection cnn = new SqlConnection(resolvedConnectionString);
                                                 cnn.Open();
 												DataSet ds = new DataSet();
 												SqlCommand cmd = new SqlCommand(lq, cnn);

@@ -457,7 +457,7 @@ namespace BrideRel
                             if (trace) traceLog+="|SELECT=";
                             SqlCommand cmd = new SqlCommand();
 
-                            SqlConnection sqc = new SqlConnection(ScratchText);
+                            SqlConnection sqc = new SqlConnection(resolvedConnectionString);
                             sqc.Open();
                             cmd.Connection = sqc;
                             lkx = lkx.Replace("[extra]",viewExtra);

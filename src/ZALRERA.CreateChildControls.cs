@@ -689,7 +689,7 @@ namespace BrideRel
             {
                 foreach (String qs in HttpContext.Current.Request.QueryString)
                 {
-                    if (qs != "AESEId") detailUrl += "&" + HttpUtility.UrlEncode(qs) + "=" + HttpUtility.UrlEncode(HttpContext.Current.Request.QueryString[qs].ToString());
+                    if (qs != "AESEId") detailUrl += "&" + HttpUtility.UrlEncode(qs) + "=" + HttpUtility.UrlEncode(HttpContext.Current.Request.QueryString[qs]);
                 }
             }
             
@@ -930,7 +930,7 @@ namespace BrideRel
 
                             if (staticfilter.Contains("{uid}"))
                             {
-                                string userID = HttpContext.Current.User.Identity.Name.ToString();
+                                string userID = HttpContext.Current.User.Identity.Name;
                                 if (trace) traceLog += "<li>User.Identity.Name=" + userID;
                                 if (userID.Contains("adfs|"))
                                 {

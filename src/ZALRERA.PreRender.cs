@@ -63,7 +63,7 @@ namespace BrideRel {
 				bool hasFilterValues = false;
 				string uname = "";
 				try {
-					uname = HttpContext.Current.User.Identity.Name.ToString();
+					uname = HttpContext.Current.User.Identity.Name;
 					if(trace) traceLog += "<li>User.Identity.Name=" + uname;
 					if(uname.Contains("adfs|")) {
 						int imail = uname.LastIndexOf("|");
@@ -96,7 +96,7 @@ namespace BrideRel {
 								string xe = xforms[i].Substring(sep+1).Replace("¦", ";");
 								if(xe.Contains("{{")) {
 									foreach(string qsp in HttpContext.Current.Request.QueryString) {
-										string qv = HttpContext.Current.Request.QueryString[qsp].ToString();
+										string qv = HttpContext.Current.Request.QueryString[qsp];
 										xe = xe.Replace("{{"+qsp+"}}", xe.ToLower().StartsWith("select ") ? qv.Replace("'", "''") : qv);
 									}
 								}
@@ -564,7 +564,7 @@ namespace BrideRel {
 										if(id2.StartsWith("ew=")) id2 = id2.Substring(3);
 										if(id2.Contains("{")) {
 											foreach(string qsp in HttpContext.Current.Request.QueryString) {
-												id2 = id2.Replace("{" + qsp + "}", HttpContext.Current.Request.QueryString[qsp].ToString());
+												id2 = id2.Replace("{" + qsp + "}", HttpContext.Current.Request.QueryString[qsp]);
 											}
 										}
 										string vid = "Views";

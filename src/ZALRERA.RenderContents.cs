@@ -79,7 +79,7 @@ namespace BrideRel
 
             //QueryString handling
             foreach (string key in System.Web.HttpContext.Current.Request.QueryString)
-              s = s.Replace("{" + key + "}", SPEncode.HtmlEncode(System.Web.HttpContext.Current.Request.QueryString[key].ToString()));
+              s = s.Replace("{" + key + "}", SPEncode.HtmlEncode(System.Web.HttpContext.Current.Request.QueryString[key]));
 
             int datepos = s.IndexOf("{today=", StringComparison.CurrentCultureIgnoreCase);
             if (datepos > 0)
@@ -116,7 +116,7 @@ namespace BrideRel
                 string extraQP = "";
                 if (trace) extraQP = "&AEtrace=1";
                 foreach (string key in System.Web.HttpContext.Current.Request.QueryString)
-                  extraQP += "&" + HttpUtility.UrlEncode(key) + "=" + HttpUtility.UrlEncode(System.Web.HttpContext.Current.Request.QueryString[key].ToString());
+                  extraQP += "&" + HttpUtility.UrlEncode(key) + "=" + HttpUtility.UrlEncode(System.Web.HttpContext.Current.Request.QueryString[key]);
 
                 anc += "addNew=1" + extraQP.Replace("'", "%27");
                 anc = "onclick=\"javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + anc + "', title:'" + newRecordTitle + "'," + popupSize + " dialogReturnValueCallback:SQLRefreshCallback})}tdql1();\" href=\"#\"";
@@ -181,7 +181,7 @@ namespace BrideRel
           footer = footer.Replace("{time}", string.Format("{0:T}", DateTime.Now));
           footer = footer.Replace("{footer}", viewFooter);
           foreach (string key in System.Web.HttpContext.Current.Request.QueryString)
-            footer = footer.Replace("{" + key + "}", SPEncode.HtmlEncode(System.Web.HttpContext.Current.Request.QueryString[key].ToString()));
+            footer = footer.Replace("{" + key + "}", SPEncode.HtmlEncode(System.Web.HttpContext.Current.Request.QueryString[key]));
           if (!string.IsNullOrEmpty(searchFilter) && EnterpriseVersion)
           {
             for (int i = 0; i < sFilter.Length; i++)
@@ -365,7 +365,7 @@ namespace BrideRel
             string extraQP = "";
             if (trace) extraQP = "&AEtrace=1";
             foreach (string key in System.Web.HttpContext.Current.Request.QueryString)
-              extraQP += "&" + HttpUtility.UrlEncode(key) + "=" + HttpUtility.UrlEncode(System.Web.HttpContext.Current.Request.QueryString[key].ToString());
+              extraQP += "&" + HttpUtility.UrlEncode(key) + "=" + HttpUtility.UrlEncode(System.Web.HttpContext.Current.Request.QueryString[key]);
             
             if (isSPFx) anc = "onclick=\"openItem('" + detailUrl + "&IsDlg=1&addNew=1&Source=" + referrerUrl + "');\" style='cursor:pointer'";
             else

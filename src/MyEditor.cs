@@ -7,13 +7,13 @@ namespace BrideRel
     {
         protected override void RenderContents(HtmlTextWriter writer)
         {
-            String e=  System.Configuration.ConfigurationSettings.AppSettings["AE_SuppressCopyright"];
-            if (e!="1")
+            String suppressCopyright=  System.Configuration.ConfigurationSettings.AppSettings["AE_SuppressCopyright"];
+            if (suppressCopyright!="1")
             {
                 writer.Write("ALTEVEL SQL Query Viewer Web Part<br>&copy; 2025 <a href='http://www.contoso.example/sharepoint' title='Contoso Labs Sharepoint Homepage'>CONTOSO LABS</a><br>");
             }
-            writer.Write("<span style='color:gray'>Version 2.1.92</span>");
-            if (e!="1")
+            writer.Write("<span style='color:gray'>Version " + ZALRERA.version + "</span>");
+            if (suppressCopyright!="1")
             {
                 writer.Write("&nbsp;<a href='http://www.contoso.example/apps/page.asp?Q=5753' target=_blank>(Details..)</a>");
             }

@@ -48,7 +48,7 @@ namespace BrideRel
             string wpClass = "";
             string pagerPosition = "";
             string pagerMode = System.Configuration.ConfigurationSettings.AppSettings["AESV_PageMode"];
-            string pagerAllignment = "";
+            string pagerAlignment = "";
             string popupWidth = "";
             string popupHeight = "";
             int pagerButtonCount = 10;
@@ -191,7 +191,7 @@ namespace BrideRel
 						break;
 
 					case "pageralign":
-						pagerAllignment = val;
+						pagerAlignment = val;
 						break;
 
 					case "pagebuttoncount":
@@ -353,13 +353,12 @@ namespace BrideRel
             if (trace) traceLog += "<li>.Net Version=" + Environment.Version;
             if (trace) traceLog += "<li>Web URL=" + SPContext.Current.Web.Url;
 
-			int i2 = SPFarm.Local.BuildVersion.Major;
+			SPVersion = SPFarm.Local.BuildVersion.Major;
 			int build = SPFarm.Local.BuildVersion.Build;
 
-            SPVersion = i2;
-			if (trace) traceLog += "<li>Version=2.1.92" + "<li>SP Version=" + i2 + "|Build=" + build;
+			if (trace) traceLog += "<li>Version=" + version + "<li>SP Version=" + SPVersion + "|Build=" + build;
 
-			if (i2 >= 15)
+			if (SPVersion >= 15)
 			{
 				imagePath = "/_layouts/15/images/BrideRel/";
 				sendMailAspx = SPContext.Current.Web.Url + "/_layouts/15/BrideRel/AESendItem.aspx";
@@ -572,8 +571,8 @@ namespace BrideRel
                 if (HttpContext.Current.Request.QueryString["grid"] != null)
                 {
                     string gridInt = HttpContext.Current.Request.QueryString["grid"];
-                    int i3 = 0;
-                    if (int.TryParse(gridInt, out i3)) ShowGrid = (Gridlines)i3;
+                    int gridNumber = 0;
+                    if (int.TryParse(gridInt, out gridNumber)) ShowGrid = (Gridlines)gridNumber;
                 }
             }
 
@@ -1272,8 +1271,8 @@ namespace BrideRel
 						if (pagerPosition == "1") gridView.PagerSettings.Position = PagerPosition.Top;
 						if (pagerPosition == "2") gridView.PagerSettings.Position = PagerPosition.TopAndBottom;
 
-						if (pagerAllignment == "center") gridView.PagerStyle.HorizontalAlign = HorizontalAlign.Center;
-						else if (pagerAllignment == "right") gridView.PagerStyle.HorizontalAlign = HorizontalAlign.Right;
+						if (pagerAlignment == "center") gridView.PagerStyle.HorizontalAlign = HorizontalAlign.Center;
+						else if (pagerAlignment == "right") gridView.PagerStyle.HorizontalAlign = HorizontalAlign.Right;
 
 						if (!string.IsNullOrEmpty(pagerMode))
 						{

@@ -33,7 +33,7 @@ namespace BrideRel
             List<ConsumerParameter> list = new List<ConsumerParameter>();
             for (int c = 1; c <= FilterNumber; c++)
             {
-                list.Add(new ConsumerParameter("Filter Value {" + c + "}", ConsumerParameterCapabilities.SupportsSingleValue | ConsumerParameterCapabilities.SupportsMultipleValues | ConsumerParameterCapabilities.SupportsAllValue));
+                list.Add(new ConsumerParameter(FilterNamePrefix + "{" + c + "}", ConsumerParameterCapabilities.SupportsSingleValue | ConsumerParameterCapabilities.SupportsMultipleValues | ConsumerParameterCapabilities.SupportsAllValue));
             }
             filterProvider.SetConsumerParameters(new ReadOnlyCollection<ConsumerParameter>(list));
         }
@@ -121,7 +121,7 @@ namespace BrideRel
               {
 
                 //Get a reference to Gridview
-                GridView Grid = (GridView)sender;
+                GridView grid = (GridView)sender;
 
                 //Create a Datacontrol Header Row
                 GridViewRow objgridviewrow = new GridViewRow(1, 0, DataControlRowType.Header, DataControlRowState.Insert);
@@ -159,7 +159,7 @@ namespace BrideRel
 
                 }
                 //Add the newly created row to the header controls of Grid
-                Grid.Controls[0].Controls.AddAt(0, objgridviewrow);
+                grid.Controls[0].Controls.AddAt(0, objgridviewrow);
               }
             }
         }
@@ -181,13 +181,13 @@ namespace BrideRel
         public override EditorPartCollection CreateEditorParts()
         {
 
-            ArrayList ParartArrayList = new ArrayList();
+            ArrayList editorParts = new ArrayList();
 
             MyEditor ce = new MyEditor();
             ce.ID = this.ID + "_editorPart";
-            ParartArrayList.Add(ce);
+            editorParts.Add(ce);
 
-            return new EditorPartCollection(ParartArrayList);
+            return new EditorPartCollection(editorParts);
 
         }
         private void Export_Click(Object sender, System.EventArgs e)

@@ -210,7 +210,7 @@ namespace BrideRel {
 						int lcid = CultureInfo.CurrentUICulture.LCID;
 						if(trace) {
 							traceLog += "<li>Current Locale=" + lcid + "|" + CultureInfo.CurrentUICulture.Name;
-							traceLog += "<li>Default Locale=" + (int)SPContext.Current.Web.Language;
+							traceLog += "<li>Default Locale=" + SPContext.Current.Web.Language;
 						}
 						SQL.Text = SQL.Text.Replace("{locale}", lcid.ToString());
 					}

@@ -223,31 +223,31 @@ namespace BrideRel
         // Filter consumer debug
         if (trace && EnterpriseVersion)
         {
-          foreach (IFilterValues current in filterProviders)
+          foreach (IFilterValues filterProvider in filterProviders)
           {
-            if (current != null)
+            if (filterProvider != null)
             {
               traceLog += "<li>Found filter provider:";
-              string parameterName = current.ParameterName;
-              ReadOnlyCollection<string> parameterValues = current.ParameterValues;
+              string parameterName = filterProvider.ParameterName;
+              ReadOnlyCollection<string> parameterValues = filterProvider.ParameterValues;
               if (parameterName != null && parameterValues != null)
               {
                 traceLog = traceLog + "<li>" + SPEncode.HtmlEncode(parameterName) + ":";
-                foreach (string current2 in parameterValues)
+                foreach (string parameterValue in parameterValues)
                 {
-                  if (current2 == null)
+                  if (parameterValue == null)
                   {
                     traceLog += "<li>&nbsp;&nbsp;&quot;(empty)&quot;/null";
                   }
                   else
                   {
-                    if (current2.Length == 0)
+                    if (parameterValue.Length == 0)
                     {
                       traceLog += "<li>&nbsp;&nbsp;empty string";
                     }
                     else
                     {
-                      traceLog = traceLog + "<li>&nbsp;&nbsp;" + current2;
+                      traceLog = traceLog + "<li>&nbsp;&nbsp;" + parameterValue;
                     }
                   }
                 }

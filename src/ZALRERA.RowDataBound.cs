@@ -17,7 +17,7 @@ using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint.WebPartPages;
 namespace BrideRel
 {
-    public partial class ZALRERA : System.Web.UI.WebControls.WebParts.WebPart, Microsoft.SharePoint.WebPartPages.ITransformableFilterValues, System.Web.UI.WebControls.WebParts.IWebPartRow
+    public partial class ZALRERA : System.Web.UI.WebControls.WebParts.WebPart, ITransformableFilterValues, IWebPartRow
     {
         protected void gv_RowDataBound(Object sender, GridViewRowEventArgs e)
         {
@@ -667,11 +667,11 @@ namespace BrideRel
                                         lkx = "<span title='" + ecell.Replace("'","&rsquo;") + "' style='cursor:hand'>" + ecell.Substring(0, k) + "&hellip;</span>";
                                     }
                                 }
-                                var plot=HttpContext.Current.Request.Url.AbsoluteUri;
-                                if (plot.Contains("?")) {
-                                    plot = plot.Remove(plot.IndexOf("?"));
+                                var pageUrl=HttpContext.Current.Request.Url.AbsoluteUri;
+                                if (pageUrl.Contains("?")) {
+                                    pageUrl = pageUrl.Remove(pageUrl.IndexOf("?"));
                                 }
-                                lkx = lkx.Replace("{url}", plot);
+                                lkx = lkx.Replace("{url}", pageUrl);
                             }
                             if (lkx.Contains("{date="))
                             {
@@ -683,9 +683,9 @@ namespace BrideRel
                                         int j = lkx.IndexOf("}", i + 1);
                                         if (j > 0)
                                         {
-                                            string tmfo = lkx.Substring(i + 6, j - i - 6);
-                                            DateTime tmppp = DateTime.Parse(ecell);
-                                            lkx = lkx.Substring(0, i) + tmppp.ToString(tmfo) + lkx.Substring(j + 1);
+                                            string dateFormat = lkx.Substring(i + 6, j - i - 6);
+                                            DateTime date = DateTime.Parse(ecell);
+                                            lkx = lkx.Substring(0, i) + date.ToString(dateFormat) + lkx.Substring(j + 1);
                                         }
                                     }
                                     catch

@@ -9,7 +9,7 @@ using BrideRel;
 using Microsoft.SharePoint.WebPartPages;
 using Xunit;
 
-// job 10: web part connections, made the way SharePoint's web part manager makes them
+// Web part connections, made the way SharePoint's web part manager makes them
 public class ConnectionTests
 {
     // a part of the example's demo database, in its evaluation (the owner placed it a day ago)

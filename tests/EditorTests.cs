@@ -8,7 +8,7 @@ using BrideRel.Class;
 using System.Web.UI.WebControls.WebParts;
 using Xunit;
 
-// job 12: the editor part; job 14: the property-editor control and the layout URLs
+// The editor part, the property-editor control and the layout URLs
 public class EditorTests
 {
     // what the host's editor zone does: asks the part for its editor parts and renders them

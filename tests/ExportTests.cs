@@ -2,7 +2,7 @@ using System.Net;
 using System.Text;
 using Xunit;
 
-// job 6: export to CSV
+// Export to CSV
 public class ExportTests
 {
     static string Export(string pathAndQuery, string part, out WebHeaderCollection headers)

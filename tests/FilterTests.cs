@@ -2,7 +2,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
-// job 2: search filters
+// Search filters
 public class FilterTests
 {
     static string[] Ids(string html, string part)

@@ -1,6 +1,6 @@
 using Xunit;
 
-// job 3: column formatting, widths, names, header groups, negative numbers
+// Column formatting, widths, names, header groups, negative numbers
 public class FormatTests
 {
     static readonly string html = Site.Part(Site.Get("formats.aspx"), "Formats");

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Xunit;
 
-// job 1: the grid from a SQL query, and job 9 (views) and 13 (tile mode, property mapping)
+// The grid from a SQL query, views, tile mode and the property-mapping file
 public class GridTests
 {
     [Fact]

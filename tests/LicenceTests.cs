@@ -3,7 +3,7 @@ using System.Web.UI;
 using BrideRel;
 using Xunit;
 
-// job 11: the 30-day evaluation and the licence key stay in force
+// The 30-day evaluation and the licence key stay in force
 public class LicenceTests
 {
     // a part whose evaluation started installedDaysAgo, as the host's personalization holds it, consuming a field

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
-// job 7: header and footer, print, add new record, page reload, refresh, column selector; job 8: update callback
+// Header and footer, print, add new record, page reload, refresh, column selector; the update callback
 public class PageTests
 {
     [Fact]

@@ -1,7 +1,7 @@
 using System.Linq;
 using Xunit;
 
-// job 4: totals, averages, all-rows totals, grouping; job 5: sorting and paging
+// Totals, averages, all-rows totals, grouping; sorting and paging
 public class TotalsTests
 {
     [Fact]

@@ -396,7 +396,7 @@ namespace BrideRel
                 catch (Exception ex) { LicenseText += "<br><font color=red>SP Group '<b>"+userGroup+"</b>' Error:"+ex.Message+"</font>";  }
             }
 
-            string ua = System.Web.HttpContext.Current.Request.UserAgent.ToLower();
+            string ua = (System.Web.HttpContext.Current.Request.UserAgent ?? "").ToLower();
             string ua2 = System.Web.HttpContext.Current.Request.QueryString["useragent"];
             if (!string.IsNullOrEmpty(ua2)) ua = ua2;
             chromeBrowser = ua.Contains("chrome/");

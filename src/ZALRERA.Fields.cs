@@ -232,9 +232,14 @@ namespace BrideRel
             public void LoadDataTable()
             {
                 Connection.Connection.Open();
-                OleDbDataReader reader = cmd.ExecuteReader();
-                Owner.dt.Load(reader);
-                Connection.Connection.Close();
+                try
+                {
+                    using (OleDbDataReader reader = cmd.ExecuteReader()) Owner.dt.Load(reader);
+                }
+                finally
+                {
+                    Connection.Connection.Close();
+                }
             }
         }
 

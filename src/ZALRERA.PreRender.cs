@@ -415,9 +415,11 @@ namespace BrideRel {
 											SPSecurity.RunWithElevatedPrivileges(cre);
 										} else {
 											odb.Connection.Open();
-											OleDbDataReader rdr = cX.cmd.ExecuteReader();
-											dt.Load(rdr);
-											odb.Connection.Close();
+											try {
+												using(OleDbDataReader rdr = cX.cmd.ExecuteReader()) dt.Load(rdr);
+											} finally {
+												odb.Connection.Close();
+											}
 										}
 									} else {
 										SPSecurity.CodeToRunElevated cre = null;
@@ -467,11 +469,12 @@ namespace BrideRel {
 									cmd.CommandText = SQL.Text;
 									if(cc.timeout > 0) cmd.CommandTimeout = cc.timeout;
 									if (trace) traceLog += "<li>CommandTimeout=" + cmd.CommandTimeout;
-									OdbcDataReader rdr = cmd.ExecuteReader();
-									dt.Load(rdr);
-									rdr.Close();
-									cmd.Dispose();
-									odb.Close();
+									try {
+										using(OdbcDataReader rdr = cmd.ExecuteReader()) dt.Load(rdr);
+									} finally {
+										cmd.Dispose();
+										odb.Close();
+									}
 								} else {
 									OdbcCommand cmd = new OdbcCommand();
 									cmd.Connection = odb;
@@ -553,6 +556,7 @@ namespace BrideRel {
                                                 } else {
                                                     LicenseText = string.Concat(LicenseText, "<br>Update Error:", x5.Message);
                                                 }
+                                                cX.SqlConn.Close();
                                                 if (trace) traceLog += "<li>" + x5.StackTrace;
                                             }
                                         }
@@ -795,12 +799,11 @@ namespace BrideRel {
 												DataSet ds = new DataSet();
 												SqlCommand cmd = new SqlCommand(lq, cnn);
 												SqlDataAdapter adapter = new SqlDataAdapter(cmd);
-												adapter.Fill(ds);
+												try { adapter.Fill(ds); } finally { cnn.Close(); }
 												combo[ic].DataSource = ds;
 												combo[ic].DataTextField = ds.Tables[0].Columns[0].ColumnName;
 												combo[ic].DataValueField = ds.Tables[0].Columns[1].ColumnName;
 												combo[ic].DataBind();
-												cnn.Close();
 											} catch(Exception x2) {
 												LicenseText = string.Concat(LicenseText, "<br>Combo SQL DataBind Error: ", x2.Message);
 											}
@@ -1065,7 +1068,7 @@ namespace BrideRel {
 					if (!trace) {
 						Context.Response.ClearContent();
 						Context.Response.ClearHeaders();
-						Context.Response.ContentType = "plain/text";
+						Context.Response.ContentType = "text/plain";
 						Context.Response.AddHeader("content-disposition", string.Concat("attachment;filename=", Title, ".", csFilExt));
 						if(csSep.EndsWith("/unicode")) {
 							csSep = csSep.Substring(0, 1);
@@ -1132,7 +1135,7 @@ namespace BrideRel {
 								else if(val.ToUpper() == "FALSE") val = boolF;
 								if(needSep) this.Context.Response.Write(csSep);
 								if(val.Contains(csSep) || val.Contains(Environment.NewLine)) {
-									val = val.Replace("\"", "");
+									val = val.Replace("\"", "\"\"");
 									val = "\"" + val + "\"";
 								}
 								this.Context.Response.Write(val);
@@ -1144,6 +1147,7 @@ namespace BrideRel {
 					if(!string.IsNullOrEmpty(totalColumns)) {
 						Context.Response.Write("Total");
 						for(int ic = 1; ic < dt.Columns.Count; ic++) {
+							if((bool)columns[ic]) continue;
 							Context.Response.Write(csSep);
 							string colName = dt.Columns[ic].ColumnName;
 							if(ColSumNames.Contains(colName)) {

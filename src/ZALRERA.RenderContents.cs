@@ -82,7 +82,7 @@ namespace BrideRel
               s = s.Replace("{" + key + "}", SPEncode.HtmlEncode(System.Web.HttpContext.Current.Request.QueryString[key]));
 
             int datepos = s.IndexOf("{today=", StringComparison.CurrentCultureIgnoreCase);
-            if (datepos > 0)
+            if (datepos >= 0)
             {
               int datepos1 = s.IndexOf("}", datepos + 1);
               if (datepos1 > 0)

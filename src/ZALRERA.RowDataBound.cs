@@ -178,7 +178,8 @@ namespace BrideRel
                         else
                         if (!showHeader)
                         {
-                            e.Row.Cells[c].Attributes.Add("style", "width:" + width + "px;");
+                            width = width.TrimStart('<', '>');
+                            e.Row.Cells[c].Attributes.Add("style", "width:" + width + (width.EndsWith("%") ? ";" : "px;"));
                         }
                     }
                     if ((useGrouping && c == 0) || (showOnlyCheck && !showOnlyColumns.Contains(dt.Columns[c].ColumnName + ";")))
@@ -334,7 +335,7 @@ namespace BrideRel
                         bool linkDone = false;
                         if (!string.IsNullOrEmpty(ecell) && ecell.Length > 6)
                         {
-                            if (ecell.Substring(0, 7) == "http://" || ecell.Substring(0, 5) == "#http")
+                            if (ecell.Substring(0, 7) == "http://" || ecell.StartsWith("https://") || ecell.Substring(0, 5) == "#http")
                             {
                                 if (ecell.StartsWith("#"))
                                 {
@@ -463,7 +464,8 @@ namespace BrideRel
                             lkx = lkx.Replace("[extra]",viewExtra);
                             cmd.CommandText = lkx.Replace("'{v}'", "@v").Replace("{v}", "@v");
                             cmd.Parameters.AddWithValue("@v", ecell);
-                            object ndres = cmd.ExecuteScalar();
+                            object ndres;
+                            try { ndres = cmd.ExecuteScalar(); } finally { sqc.Close(); }
                             if (ndres != null)
                             {
                                 if (trace) traceLog+=ndres.ToString()+"]";
@@ -473,7 +475,6 @@ namespace BrideRel
                             {
                                 e.Row.Cells[c].Text = "";
                             }
-                            sqc.Close();
                         }
                         else
                         {

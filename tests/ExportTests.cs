@@ -27,8 +27,13 @@ public class ExportTests
         WebHeaderCollection headers;
         string csv = Export("totals.aspx?options=exportboolean=Y;N&csvseparator=%09/txt", "Totals", out headers);
         Assert.Equal("attachment;filename=Totals.txt", headers["content-disposition"]);
+        Assert.StartsWith("text/plain", headers["Content-Type"]);
         Assert.Equal("customer\tquantity\tamount\tshipped\nAlpine Foods\t10\t45.00\tY\nAlpine Foods\t3\t36.00\tN\nBaltic Trade\t1\t250.00\tY\n"
             + "Baltic Trade\t20\t-45.00\tN\nCoastal Goods\t6\t108.00\tY\nTotal\t40\t394.00\t\n", csv);
+        // a skipped column has no place in the totals row either
+        Assert.EndsWith("\nTotal,394.00,\n", Export("totals.aspx?options=exportskipcolumns=quantity&csvseparator=,", "Totals", out headers));
+        // a value with the separator is quoted, its own quotes doubled
+        Assert.Contains("\n\"say \"\"hi\"\", ok\",2\n", Export("totals.aspx?wp=1&connection=[DemoOdbc]&query=SELECT 'say \"hi\", ok' AS customer, 2 AS quantity&csvseparator=,", "Totals", out headers));
     }
 
     [Fact]

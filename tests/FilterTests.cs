@@ -60,6 +60,10 @@ public class FilterTests
         Assert.Equal(new[] { "Baltic Trade", "Coastal Goods" }, Regex.Matches(Site.Part(html, "Lookups"), "<option (?:selected=\"selected\" )?value=\"[^\"]+\">([a-zA-Z ]+)</option>").Cast<Match>().Select(m => m.Groups[1].Value).Where(v => v.Contains(" ")));
         html = Site.PostBack("filters.aspx", html, "Lookups$AESQLookupscombo1", "", "Lookups$AESQLookupscombo0=West", "Lookups$AESQLookupscombo1=Coastal Goods");
         Assert.Equal(new[] { "5" }, Ids(html, "Lookups"));
+        // a lookup that cannot be bound gives its connection back: with a pool of one, the next part still gets it
+        html = Site.Get("filters.aspx?wp=1&connection=" + Site.SingleConnection("combo") + "&filter=@region\\select name from regions");
+        Assert.Contains("Combo SQL DataBind Error: Cannot find column 1.", html);
+        Assert.DoesNotContain("max pool size was reached", html);
     }
 
     [Fact]

@@ -16,6 +16,8 @@ public class FormatTests
         // the conditional's ~ replacement, and boolean's true text
         Assert.Contains("<td>N!</td>", html);
         Assert.Contains("<td>Yes</td>", html);
+        // a secure web address is a link as well
+        Assert.Contains("<a href='https://secure.example'>secure.example</a>", Site.Part(Site.Get("queries.aspx?wp=1&connection=[DemoOdbc]&query=SELECT 'https://secure.example' AS site"), "Required"));
     }
 
     [Fact]
@@ -25,6 +27,9 @@ public class FormatTests
         // id is hidden (width 0), customer is 160 pixels wide and named Client
         Assert.Contains("<tr class=\"AESVgridHeader\" align=\"left\">\n\t\t\t\t<th align=\"left\" scope=\"col\" style=\"font-weight:normal;width:160px;color:navy;\">Client</th>", html.Replace("\r", ""));
         Assert.Contains(">Total Amount</th>", html);
+        // without the header row the cells take the widths, in percent or with an alignment in front
+        string cells = Site.Part(Site.Get("formats.aspx?columnheaders=0&columnwidths=customer:50%;region:<>80"), "Formats");
+        Assert.Contains("<td style=\"width:50%;\"><b>Alpine Foods</b></td><td style=\"width:80px;\">N!</td>", cells);
     }
 
     [Fact]

@@ -25,6 +25,9 @@ public class GridTests
         // a page parameter with an apostrophe is a text in the lookup's SQL
         html = Site.Get("default.aspx?columnformats=customer:select city from customers where customer={v} and city <> '{{city}}'&city=O'Neil");
         Assert.Equal("3|Riga|Amber|jdoe", Site.Rows(html, "SqlOrders")[3]);
+        // a lookup that fails gives its connection back: with a pool of one, the next part still gets it
+        html = Site.Get("queries.aspx?wp=1&connection=" + Site.SingleConnection("lookup") + "&query=SELECT id, customer FROM orders&columnformats=customer:select nosuchcolumn from customers where customer={v}");
+        Assert.DoesNotContain("max pool size was reached", html);
     }
 
     [Fact]
@@ -96,6 +99,11 @@ public class GridTests
         Assert.Contains("No SQL SELECT Statement specified!", Site.Part(html, "NoQuery"));
         Assert.Contains("SQL Execute Error: column \"nosuchcolumn\" does not exist", Site.Part(html, "BadSql"));
         Assert.Contains("SQL Execute Error: The 'Microsoft.ACE.OLEDB.12.0' provider is not registered on the local machine.", Site.Part(html, "OleDb"));
+        // a failed ODBC query closes its connection: the database's sessions do not grow
+        Func<int> sessions = () => int.Parse(Site.Rows(Site.Get("totals.aspx?wp=1&connection=[DemoOdbc]&query=SELECT count(*) FROM pg_stat_activity WHERE usename = 'brid'"), "Totals")[1]);
+        int before = sessions();
+        for (int i = 0; i < 3; i++) Site.Get("totals.aspx?wp=1&connection=[DemoOdbc]&query=SELECT nosuchcolumn FROM orders");
+        Assert.InRange(sessions(), 0, before + 2);
     }
 
     [Fact]
@@ -110,6 +118,8 @@ public class GridTests
         html = Site.Part(Site.Get("totals.aspx?AEtrace=1&useragent=mozilla <3&options=filter=quantity < 3"), "Totals");
         Assert.Contains("<li>Option filter=quantity &lt; 3", html);
         Assert.Contains("<li>UserAgent=mozilla &lt;3|", html);
+        // a request without a User-Agent header gets the grid too
+        Assert.Equal("Average:|8", Site.Rows(Site.Get("totals.aspx", false), "Averages").Last());
     }
 
     [Fact]

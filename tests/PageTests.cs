@@ -17,6 +17,8 @@ public class PageTests
         html = Site.Part(Site.Get("default.aspx?header=Orders <5 days&footer=Amounts <100"), "OdbcOrders");
         Assert.Contains("Orders &lt;5 days", html);
         Assert.Contains("Amounts &lt;100", html);
+        // the {today=} token at the very start of the header
+        Assert.Contains(DateTime.Today.Year + " orders", Site.Part(Site.Get("default.aspx?header={today=yyyy} orders"), "OdbcOrders"));
     }
 
     [Fact]
@@ -51,5 +53,10 @@ public class PageTests
         Match link = Regex.Match(html, "__doPostBack\\('(__AESVupdateSqlOrders)', '(assign_order,@id=4,@owner=\\{uid\\})'\\)");
         html = Site.PostBack("default.aspx", html, link.Groups[1].Value, link.Groups[2].Value);
         Assert.Equal("Take #4|Riga|Fish|jdoe", Site.Rows(html, "SqlOrders")[4]);
+        // an update that fails gives its connection back: with a pool of one, the row lookups still get it
+        string page = "default.aspx?wp=1&connection=" + Site.SingleConnection("update");
+        html = Site.PostBack(page, Site.Get(page), "__AESVupdateSqlOrders", "assign_order,@id=x,@owner={uid}");
+        Assert.Contains("Update Error:", html);
+        Assert.DoesNotContain("max pool size was reached", html);
     }
 }

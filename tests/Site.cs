@@ -27,18 +27,24 @@ static class Site
         foreach (string page in new[] { "default", "queries", "filters", "formats", "totals", "connections" }) Get(page + ".aspx");
     }
 
-    // a browser's request
-    static WebClient Client()
+    // a browser's request, or a client's that sends no User-Agent
+    static WebClient Client(bool browser = true)
     {
         WebClient client = new WebClient();
         client.Encoding = Encoding.UTF8;
-        client.Headers[HttpRequestHeader.UserAgent] = "Mozilla/5.0 (X11; Linux aarch64; rv:128.0) Gecko/20100101 Firefox/128.0";
+        if (browser) client.Headers[HttpRequestHeader.UserAgent] = "Mozilla/5.0 (X11; Linux aarch64; rv:128.0) Gecko/20100101 Firefox/128.0";
         return client;
     }
 
-    public static string Get(string pathAndQuery)
+    // the SQL Server stand-in's connection string for tile mode's connection=, with a pool of one connection
+    public static string SingleConnection(string name)
     {
-        using (WebClient client = Client())
+        return Uri.EscapeDataString("Server=127.0.0.1,14330;Database=briderel;User ID=brid;Password=brid;Max Pool Size=1;Connect Timeout=1;Application Name=" + name);
+    }
+
+    public static string Get(string pathAndQuery, bool browser = true)
+    {
+        using (WebClient client = Client(browser))
         {
             try { return client.DownloadString(url + pathAndQuery); }
             catch (WebException ex) { throw new Exception(new StreamReader(ex.Response.GetResponseStream()).ReadToEnd(), ex); }
